@@ -154,7 +154,7 @@ namespace Moskito_Downloader
 
                 // Non-Moskito exceptions are wrapped so ErrorBox gets a uniform error type, with
                 // the message and stack trace attached.
-                MoskitoException moe = new MoskitoException( MoskitoException.ErrorCode.UnknownException );
+                MoskitoException moe = new MoskitoException( MoskitoException.ErrorCode.SystemException );
                 moe.Parameters.Add( exception.Message );
                 moe.AdditionalReasonText = "System Exception Stack Trace: " + exception.StackTrace;
 
@@ -185,7 +185,7 @@ namespace Moskito_Downloader
                 // either prompt ends the run without an error.
                 if( MoskitoComm.CommType == CommLib.CommConfig.CommType.Serial )
                 {
-                    if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.DeviceNotDetected, null ) )
+                    if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.UnableToDetectDevice_Serial, null ) )
                     {
                         return;
                     }
@@ -194,7 +194,7 @@ namespace Moskito_Downloader
 
                     if( !result )
                     {
-                        if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.DeviceNotDetected, null ) )
+                        if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.UnableToDetectDevice_Serial, null ) )
                         {
                             return;
                         }
@@ -208,11 +208,11 @@ namespace Moskito_Downloader
                     MoskitoException.ErrorCode code;
                     if( MoskitoComm.CommType == CommLib.CommConfig.CommType.Serial )
                     {
-                        code = MoskitoException.ErrorCode.DeviceNotDetected;
+                        code = MoskitoException.ErrorCode.UnableToDetectDevice_Serial;
                     }
                     else
                     {
-                        code = MoskitoException.ErrorCode.DetectionException;
+                        code = MoskitoException.ErrorCode.UnableToDetectDevice_Usb;
                     }
 
                     // Serial and USB failures map to different codes; the port name goes in as the
@@ -223,7 +223,7 @@ namespace Moskito_Downloader
 
             if( !MoskitoComm.CheckUsbDevice() )
             {
-                throw new MoskitoException( MoskitoException.ErrorCode.DriverInstallationRequired );
+                throw new MoskitoException( MoskitoException.ErrorCode.UsbDeviceCheckFailed );
             }
 
             //Turn off NMEA
@@ -234,7 +234,7 @@ namespace Moskito_Downloader
             // neither type.
             if( steps.Count != 1 || steps[0].GetType() != typeof( DeviceInformation ) && steps[0].GetType() != typeof( DeviceChecker ) )
             {
-                log.AppendLine( Localization.Key.DeviceInformation_GetInformation );
+                log.AppendLine( Moskito_Library.Localization.Key.Download_DeviceInformation_Versions );
                 DeviceInformation.DeviceVersionInfo versions = DeviceInformation.GetVersionInfo();
                 if( versions != null )
                 {
@@ -276,14 +276,14 @@ namespace Moskito_Downloader
                         iRetry--;
                         // A timeout while DeviceInformation is the only step prompts the user.
                         // Confirming gives iRetry = 2, then 1; after that the loop stops.
-                        if( steps.Count == 1 && step.GetType() == typeof( DeviceInformation ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.Timeout ) )
+                        if( steps.Count == 1 && step.GetType() == typeof( DeviceInformation ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.UnableToConnect ) )
                         {
                             if( iAttempt == 0 )
                             {
                                 return;
                             }
 
-                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.Timeout, exception ) )
+                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.UnableToConnect, exception ) )
                             {
                                 return;
                             }
@@ -293,14 +293,14 @@ namespace Moskito_Downloader
                             iRetry = iAttempt--;
                         }
 
-                        if( iAttempt > 0 && step.GetType() == typeof( MoskitoApplicationDownloader ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.Timeout ) )
+                        if( iAttempt > 0 && step.GetType() == typeof( MoskitoApplicationDownloader ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.UnableToConnect ) )
                         {
                             if( iAttempt == 0 )
                             {
                                 return;
                             }
 
-                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.Timeout, exception ) )
+                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.UnableToConnect, exception ) )
                             {
                                 return;
                             }
@@ -308,14 +308,14 @@ namespace Moskito_Downloader
                             iRetry = iAttempt--;
                         }
 
-                        if( iAttempt > 0 && step.GetType() == typeof( MoskitoApplicationDownloader ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.ChecksumMismatchError ) )
+                        if( iAttempt > 0 && step.GetType() == typeof( MoskitoApplicationDownloader ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.CommunicationError ) )
                         {
                             if( iAttempt == 0 )
                             {
                                 return;
                             }
 
-                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.ChecksumMismatchError, exception ) )
+                            if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.CommunicationError, exception ) )
                             {
                                 return;
                             }
@@ -340,7 +340,7 @@ namespace Moskito_Downloader
                     //before running other steps. Otherwise throw an exception.
                     if( !MoskitoComm.CheckUsbDevice() )
                     {
-                        throw new MoskitoException( MoskitoException.ErrorCode.DriverInstallationRequired );
+                        throw new MoskitoException( MoskitoException.ErrorCode.UsbDeviceCheckFailed );
                     }
                 }
             }

@@ -171,7 +171,7 @@ namespace Moskito_Downloader
         }
         catch (Exception)
         {
-          throw new MoskitoException(MoskitoException.ErrorCode.NoValidPackage) { Parameters = { packagePath } };
+          throw new MoskitoException(MoskitoException.ErrorCode.FileBadFormat) { Parameters = { packagePath } };
         }
 
         using (StringReader contentStringReader = new StringReader(metaXmlString))
@@ -292,11 +292,11 @@ namespace Moskito_Downloader
             XPathNavigator checkSumNav = contentNavigator.SelectSingleNode("//package/md5");
             if (checkSumNav == null)
             {
-              throw new MoskitoException(MoskitoException.ErrorCode.MissingPackageCheckSum);
+              throw new MoskitoException(MoskitoException.ErrorCode.PackageChecksumMissing);
             }
             if (checkSumNav.Value != stringBuilder.ToString())
             {
-              throw new MoskitoException(MoskitoException.ErrorCode.InvalidPackageCheckSum);
+              throw new MoskitoException(MoskitoException.ErrorCode.PackageChecksumInvalid);
             }        
           }
         }           

@@ -55,15 +55,15 @@ namespace Moskito_Downloader
             String details = "";
             switch( code )
             {
-                case MoskitoException.ErrorCode.Timeout:
+                case MoskitoException.ErrorCode.UnableToConnect:
                     title   = Localization.Instance.GetText( Localization.Key.Msg_UnableToConnect_Title );
                     details = Localization.Instance.GetText(Localization.Key.Msg_UnableToConnect_Details);
                     break;
-                case MoskitoException.ErrorCode.ChecksumMismatchError:
+                case MoskitoException.ErrorCode.CommunicationError:
                     title = Localization.Instance.GetText(Localization.Key.Msg_CommunicationError_Title);
                     details = Localization.Instance.GetText(Localization.Key.Msg_CommunicationError_Details);
                     break;
-                case MoskitoException.ErrorCode.DeviceNotDetected:
+                case MoskitoException.ErrorCode.UnableToDetectDevice_Serial:
                     title = Localization.Instance.GetText(Localization.Key.Msg_UnableToDetectUsb_Title);
                     details = Localization.Instance.GetText(Localization.Key.Msg_UnableToDetectUsb_Details);
                     break;

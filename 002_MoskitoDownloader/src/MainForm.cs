@@ -6,7 +6,7 @@ using System.IO;
 using System.Xml;
 using CommLib;
 using System.Collections.Generic;
-using CommLib.CommConfig;
+using static CommLib.CommConfig;
 
 namespace Moskito_Downloader
 {
@@ -41,9 +41,9 @@ namespace Moskito_Downloader
       {
         if (_comPort.PortName == "USB")
         {
-          return CommConfig.CommType.USB;
+          return CommConfig.CommType.Usb;
         }
-        return CommConfig.CommType.SERIAL;
+        return CommConfig.CommType.Serial;
       }
     }
     
@@ -262,7 +262,7 @@ namespace Moskito_Downloader
       }
       catch (Exception)
       {
-        ErrorBox.ShowModal(new Moskito_Library.MoskitoException(Moskito_Library.MoskitoException.ErrorCode.InvalidUsbConfig), null);
+        ErrorBox.ShowModal(new Moskito_Library.MoskitoException(Moskito_Library.MoskitoException.ErrorCode.UsbConfigFailedToLoad), null);
       }
       Moskito_Library.MoskitoComm.Initialize(usbConf, moskBlockUsbConf);
     }

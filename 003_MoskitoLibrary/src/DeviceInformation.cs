@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
-using LantavelUtils;
+using VtxUtils;
 
 namespace Moskito_Library
 {

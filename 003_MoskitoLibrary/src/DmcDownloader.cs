@@ -46,8 +46,8 @@ namespace Moskito_Library
         {
             // RunUnsafe connects to the DMC bootloader, erases and programs flash, then reads
             // every page back. A failure throws a MoskitoException. An abort only returns.
-            Log.AppendLine(Nucleus_Library.Localization.Key.Download_DmcFirmware);
-                Log.AppendLine(Nucleus_Library.Localization.Key.Download_DmcFirmware_Underline);
+            Log.AppendLine(Localization.Key.Download_DmcFirmware);
+                Log.AppendLine(Localization.Key.Download_DmcFirmware_Underline);
 
                 // If the version of DMC on the device matches 
                 // the version we want, skip the DMC upgrade.
@@ -175,7 +175,7 @@ namespace Moskito_Library
 			// These defaults, 128 bytes per chunk and 20 ms between chunks, apply unless the link
 			// is FTDI. FTDI takes both values from the block configuration.
 			int blockDelay = 20; // 20 msec
-			if (MoskitoComm.CommType == CommConfig.CommType.Ftdi)
+			if (MoskitoComm.CommType == CommConfig.CommType.Usb)
 			{
 				MaxBufferSize = MoskitoComm.BlockConfig.dmcBlockSize;
 				blockDelay = MoskitoComm.BlockConfig.dmcBlockWaitTime;

@@ -1,5 +1,5 @@
 using System;
-using DeviceInformation;
+using static Moskito_Library.DeviceInformation;
 using VtxUtils;
 using NLog;
 using CommLib;
@@ -136,7 +136,7 @@ namespace Moskito_Library
         protected void Skip(string versionToDisplay)
         {
             // The version is shown in the localized "does not match" line.
-            Log.AppendLineFormat(Localization.Key.Download_DontMatch, versionToDisplay);
+            Log.AppendLineFormat(Localization.Key.Download_ModuleVersionAlreadyPresent, versionToDisplay);
             // Marks the stage as complete so the overall progress still reaches its end when the
             // stage is skipped.
             ProgressStep = ProgressStepCount;

@@ -38,7 +38,7 @@ namespace Moskito_Library
             while(true)
             {
                 Log.Append( _nucleusLog.PackToString() );
-                ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.DspData );
+                ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.Dsp );
                 
                 System.Threading.Thread.Sleep(200);
             }
@@ -119,7 +119,7 @@ namespace Moskito_Library
             Log.Append(Nucleus_Library.LanguageData.Instance.GetText("Ok") + ".\r\n");
 
             // Initialize progress.
-            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.DspData, binFile.Length );
+            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.Dsp, binFile.Length );
 
             // Pass-through must be open before the channel is created and stays open until the
             // finally block. The early-return Close calls run before the finally's Close, so Close

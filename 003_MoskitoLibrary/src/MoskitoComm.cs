@@ -2,7 +2,7 @@ using System;
 using System.IO.Ports;
 using VtxUtils;
 using CommLib;
-using CommLib.CommConfig;
+using static CommLib.CommConfig;
 
 namespace Moskito_Library
 {

@@ -37,7 +37,7 @@ namespace Moskito_Library
             while(true)
             {
                 this.Log.Append( _nucleusLog.PackToString() );
-                this.ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.NucleusData );
+                this.ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.Mc );
 
                 System.Threading.Thread.Sleep(200);
             }
@@ -97,7 +97,7 @@ namespace Moskito_Library
             Log.Append(Nucleus_Library.LanguageData.Instance.GetText("Ok") + ".\r\n");
 
             // Initialize progress.
-            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.NucleusData, (binFile1.Count * 64) + (binFile2.Count * 128) );
+            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.Mc, (binFile1.Count * 64) + (binFile2.Count * 128) );
 
             MoskitoTransparencyMode.Open( MoskitoTransparencyMode.Device.Nucleus );
             try

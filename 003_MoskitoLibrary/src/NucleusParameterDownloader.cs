@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using CommLib;
-using LantavelUtils;
+using VtxUtils;
 using Nucleus_Library;
 
 namespace Moskito_Library
@@ -63,7 +63,7 @@ namespace Moskito_Library
                 this.Log.Append(_nucleusLog.PackToString());
 
                 // Progress
-                ProgressStep = Progress.Instance.GetCurrentProgress(Progress.Type.NucleusParameterFile);
+                ProgressStep = Progress.Instance.GetCurrentProgress(Progress.Type.Param);
 
                 Thread.Sleep(200);
             }
@@ -97,7 +97,7 @@ namespace Moskito_Library
                     ++totalLines;
                 }
             }
-            Progress.Instance.Enable(Progress.Type.NucleusParameterFile, totalLines);
+            Progress.Instance.Enable(Progress.Type.Param, totalLines);
 
             MoskitoTransparencyMode.Open(MoskitoTransparencyMode.Device.Nucleus);
 
