@@ -38,9 +38,10 @@ namespace Tests
                 Assert.NotEqual("", Moskito_Library.Localization.Instance.GetText(key));
             Assert.NotEqual("", Nucleus_Library.LanguageData.Instance.GetText("DownloadProgress"));
 
-            // A second start opens no second window.
+            // A second start, while one runs, opens no second window.
             int windows = TestProgram.Ui(() => Application.OpenForms.Count);
-            TestProgram.Main(new string[0]);
+            using (new VtxUtils.SingleProgramInstance("PelrodorMoskitoDl"))
+                TestProgram.Main(new string[0]);
             Assert.Equal(windows, TestProgram.Ui(() => Application.OpenForms.Count));
         }
 

@@ -10,14 +10,18 @@ namespace Tests
     /// </summary>
     static class SRecordFiles
     {
-        public const string ApplicationHeader = "S04D4F534B49544F2D415050";
+        /// <summary>
+        /// The S0 record every application file starts with: 0x4D bytes from address 0x4F53, so
+        /// that it reads "S04D4F534B49544F…" ("MOSKITO").
+        /// </summary>
+        public static readonly string ApplicationHeader = Record('0', 0x4F53, Encoding.ASCII.GetBytes("KITO-APPLICATION".PadRight(74)));
 
         /// <summary>
-        /// One record of the given type ('1', '2' or '3') holding data at address.
+        /// One record of the given type ('0' to '9') holding data at address.
         /// </summary>
         public static string Record(char type, int address, byte[] data)
         {
-            int addressBytes = type == '1' || type == '9' ? 2 : type == '2' || type == '8' ? 3 : 4;
+            int addressBytes = type == '0' || type == '1' || type == '9' ? 2 : type == '2' || type == '8' ? 3 : 4;
             List<byte> body = new List<byte>();
             body.Add((byte)(addressBytes + data.Length + 1));
             for (int i = addressBytes - 1; i >= 0; i--)

@@ -43,6 +43,8 @@ namespace Tests
                 File.WriteAllText(Path.Combine(WorkingFolder, name), WithSecondLanguage(File.ReadAllText(Path.Combine(output, name))));
             File.Copy(Path.Combine(output, "UsbConfig.xml"), Path.Combine(WorkingFolder, "UsbConfig.xml"));
             Directory.SetCurrentDirectory(WorkingFolder);
+            // The device's port is there before the program lists the ports.
+            ReplaceDevice(null);
 
             Exception failure = null;
             uiThread = new Thread(() => { try { Run(output); } catch (Exception e) { failure = e; } });
@@ -73,7 +75,6 @@ namespace Tests
         /// </summary>
         private static void Run(string output)
         {
-            instance = new VtxUtils.SingleProgramInstance("PelrodorMoskitoDl");
             Nucleus_Library.LanguageData.Instance.LoadFromFile(Path.Combine(output, "Nucleus_Library_Localization.xml"));
             Nucleus_Library.LanguageData.Instance.activeLanguage = "English";
             Application.EnableVisualStyles();
@@ -82,8 +83,6 @@ namespace Tests
             program.GetField("mainForm", BindingFlags.Public | BindingFlags.Static).SetValue(null, main);
             Application.Run(main);
         }
-
-        private static VtxUtils.SingleProgramInstance instance;
 
         /// <summary>
         /// Calls the program's entry point, as a start from the command line does.
@@ -104,6 +103,35 @@ namespace Tests
                 text.Value = "DE " + text.Value;
             document.Root.Add(second);
             return document.ToString();
+        }
+
+        public const string DevicePort = "/dev/ttyUSB90";
+        private static DeviceSimulator.Device device;
+
+        /// <summary>
+        /// Replaces the device stand-in on DevicePort with a new one, set up by setup.
+        /// </summary>
+        public static DeviceSimulator.Device StartDevice(Action<DeviceSimulator.Device> setup = null)
+        {
+            Form.ToString();
+            return ReplaceDevice(setup);
+        }
+
+        private static DeviceSimulator.Device ReplaceDevice(Action<DeviceSimulator.Device> setup)
+        {
+            StopDevice();
+            device = new DeviceSimulator.Device();
+            if (setup != null)
+                setup(device);
+            device.Start(DevicePort);
+            return device;
+        }
+
+        public static void StopDevice()
+        {
+            if (device != null)
+                device.Dispose();
+            device = null;
         }
 
         /// <summary>

@@ -78,6 +78,10 @@ namespace CommLib
         // Read whole buffer data as ASCII text
         public string ReadExisting()
         {
+            // Mono's SerialPort.ReadExisting waits for data when none is buffered and the read
+            // timeout is infinite; .NET returns an empty string at once, as the callers expect.
+            if (sp.BytesToRead == 0)
+                return "";
             return sp.ReadExisting();
         }
 

@@ -95,8 +95,7 @@ namespace Moskito_Downloader
         }
 
         /// <summary>
-        /// Counts only the Unstarted and WaitSleepJoin states, so a thread that is actively running
-        /// code reports false here.
+        /// A thread that has not started yet, runs, or waits counts as running.
         /// </summary>
         public bool IsRunning()
         {
@@ -106,7 +105,7 @@ namespace Moskito_Downloader
             }
 
             ThreadState state = _thread.ThreadState;
-            return state == ThreadState.Unstarted || state == ThreadState.WaitSleepJoin;
+            return state == ThreadState.Unstarted || state == ThreadState.Running || state == ThreadState.WaitSleepJoin;
         }
 
         /// <summary>

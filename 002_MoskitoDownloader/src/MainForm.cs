@@ -164,7 +164,7 @@ namespace Moskito_Downloader
       _comPort.PortName = Moskito_Downloader.Properties.Settings.Default.Port;
       if (Program._commandLineComPort != null)
       {
-        ((ToolStripMenuItem)_comPort.DropDownItems[0]).Checked = false;
+        foreach (ToolStripMenuItem other in _comPort.DropDownItems) other.Checked = false;
         foreach (ToolStripMenuItem item in _comPort.DropDownItems)
         {
           if (item.Text == Program._commandLineComPort)

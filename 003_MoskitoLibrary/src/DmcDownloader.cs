@@ -137,6 +137,7 @@ namespace Moskito_Library
 						    MoskitoTransparencyMode.Close();
 						    return;
 					    }
+					    DisconnectBootloader();
                     }
                     finally
                     {
@@ -173,7 +174,7 @@ namespace Moskito_Library
 			// Send	
 			int MaxBufferSize = 0x80; // 128
 			// These defaults, 128 bytes per chunk and 20 ms between chunks, apply unless the link
-			// is FTDI. FTDI takes both values from the block configuration.
+			// is USB. USB takes both values from the block configuration.
 			int blockDelay = 20; // 20 msec
 			if (MoskitoComm.CommType == CommConfig.CommType.Usb)
 			{
