@@ -64,7 +64,7 @@ namespace DeviceSimulator
 
         internal void OnSilence(TimeSpan silence)
         {
-            if (pending.Count == 1 && pending[0] == 0 && silence.TotalMilliseconds >= 50 && !Silent && Mode != State.Firmware)
+            if (pending.Count == 1 && pending[0] == 0 && silence.TotalMilliseconds >= 30 && !Silent && Mode != State.Firmware)
             {
                 // A break.
                 pending.Clear();
