@@ -17,7 +17,6 @@ namespace Tests
     {
         public const string SecondLanguage = "Deutsch";
         private static Moskito_Downloader.MainForm form;
-        private static Thread uiThread;
 
         public static Moskito_Downloader.MainForm Form
         {
@@ -32,22 +31,20 @@ namespace Tests
             }
         }
 
-        public static string WorkingFolder { get; private set; }
-
         private static void Start()
         {
             string output = AppDomain.CurrentDomain.BaseDirectory;
-            WorkingFolder = Path.Combine(Path.GetTempPath(), "moskito-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(WorkingFolder);
+            string workingFolder = Path.Combine(Path.GetTempPath(), "moskito-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workingFolder);
             foreach (string name in new[] { "Downloader_Localization.xml", "Moskito_Library_Localization.xml" })
-                File.WriteAllText(Path.Combine(WorkingFolder, name), WithSecondLanguage(File.ReadAllText(Path.Combine(output, name))));
-            File.Copy(Path.Combine(output, "UsbConfig.xml"), Path.Combine(WorkingFolder, "UsbConfig.xml"));
-            Directory.SetCurrentDirectory(WorkingFolder);
+                File.WriteAllText(Path.Combine(workingFolder, name), WithSecondLanguage(File.ReadAllText(Path.Combine(output, name))));
+            File.Copy(Path.Combine(output, "UsbConfig.xml"), Path.Combine(workingFolder, "UsbConfig.xml"));
+            Directory.SetCurrentDirectory(workingFolder);
             // The device's port is there before the program lists the ports.
             ReplaceDevice(null);
 
             Exception failure = null;
-            uiThread = new Thread(() => { try { Run(output); } catch (Exception e) { failure = e; } });
+            Thread uiThread = new Thread(() => { try { Run(output); } catch (Exception e) { failure = e; } });
             uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.IsBackground = true;
             uiThread.Start();
@@ -157,22 +154,6 @@ namespace Tests
                 found = Find(control, match);
                 if (found != null)
                     return found;
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Waits until a window other than the main one is open and returns it.
-        /// </summary>
-        public static Form WaitForDialog(int seconds = 30)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < end)
-            {
-                Form dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal));
-                if (dialog != null)
-                    return dialog;
-                Thread.Sleep(100);
             }
             return null;
         }

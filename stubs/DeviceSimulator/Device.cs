@@ -48,7 +48,7 @@ namespace DeviceSimulator
         List<string> pendingCoefficients = new List<string>();
         DateTime lastInput = DateTime.Now;
         int escapeCount;
-        readonly object sync = new object();
+        string pendingSet;
 
         public Device()
         {
@@ -82,18 +82,15 @@ namespace DeviceSimulator
             while (running)
             {
                 byte[] data = pty.Read(10);
-                lock (sync)
+                TimeSpan silence = DateTime.Now - lastInput;
+                if (data.Length == 0)
                 {
-                    if (data.Length == 0)
-                    {
-                        OnSilence(DateTime.Now - lastInput);
-                        continue;
-                    }
-                    TimeSpan silence = DateTime.Now - lastInput;
-                    lastInput = DateTime.Now;
-                    if (!Faults.Contains("silent"))
-                        OnInput(data, silence);
+                    OnSilence(silence);
+                    continue;
                 }
+                lastInput = DateTime.Now;
+                if (!Faults.Contains("silent"))
+                    OnInput(data, silence);
             }
         }
 
@@ -267,8 +264,6 @@ namespace DeviceSimulator
             return Error;
         }
 
-        string pendingSet;
-
         string Version(string tag)
         {
             switch (tag)
@@ -352,7 +347,7 @@ namespace DeviceSimulator
             int sum = 0;
             for (int i = 0; i < bytes.Length - 1; i++)
                 sum += bytes[i];
-            if (bytes.Length < 2 || bytes[0] != bytes.Length - 1 || (byte)~sum != bytes[bytes.Length - 1] || Faults.Contains("record"))
+            if (bytes.Length < 2 || bytes[0] != bytes.Length - 1 || (byte)~sum != bytes[bytes.Length - 1])
                 return "-ERR checksum";
             char type = record[1];
             int addressLength = "019".IndexOf(type) >= 0 ? 2 : "28".IndexOf(type) >= 0 ? 3 : 4;
