@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -67,6 +69,53 @@ namespace Tests
                 TestProgram.Ui(() => entry("English").PerformClick());
             }
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Start")));
+        }
+
+        private static T WaitFor<T>(Func<T> find) where T : class
+        {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            T found;
+            while ((found = TestProgram.Ui(find)) == null && DateTime.Now < end)
+                Thread.Sleep(100);
+            Assert.NotNull(found);
+            return found;
+        }
+
+        [Fact]
+        public void BrowsePutsTheChosenPackageInThePathField()
+        {
+            Form form = TestProgram.Form;
+            string package = Path.Combine(Path.GetTempPath(), "browse-" + Guid.NewGuid().ToString("N") + ".zip");
+            File.WriteAllBytes(package, new byte[0]);
+            Button browse = TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Browse..."));
+            form.BeginInvoke(new MethodInvoker(browse.PerformClick));
+
+            Form dialog = WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal));
+            TestProgram.Ui(() =>
+            {
+                TestProgram.Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = package;
+                TestProgram.Find<Button>(dialog, b => b.Text == "Open").PerformClick();
+            });
+            WaitFor(() => TestProgram.Find<TextBox>(form, t => !t.Multiline && t.Text == package));
+        }
+
+        [Fact]
+        public void WarrantyAndAboutShowTheirLocalizedTextsUntilOk()
+        {
+            Form form = TestProgram.Form;
+            TestProgram.Ui(() => Menu(form, 3).PerformClick());
+            Form warranty = WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.WarrantyDialog>().FirstOrDefault(f => f.Visible));
+            Assert.Equal("Warranty", TestProgram.Ui(() => warranty.Text));
+            TestProgram.Ui(() => TestProgram.Find<Button>(warranty, b => b.Text == "OK").PerformClick());
+            Assert.False(TestProgram.Ui(() => warranty.Visible));
+
+            TestProgram.Ui(() => Menu(form, 4).PerformClick());
+            Form about = WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.AboutDialog>().FirstOrDefault(f => f.Visible));
+            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Version " + Application.ProductVersion)));
+            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Copyright (c) Pelrodor")));
+            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<TextBox>(about, t => t.Text == ".NET runtime version: " + Environment.Version)));
+            TestProgram.Ui(() => TestProgram.Find<Button>(about, b => b.Text == "OK").PerformClick());
+            Assert.False(TestProgram.Ui(() => about.Visible));
         }
     }
 }

@@ -40,8 +40,10 @@ namespace Tests
                 File.WriteAllText(Path.Combine(workingFolder, name), WithSecondLanguage(File.ReadAllText(Path.Combine(output, name))));
             File.Copy(Path.Combine(output, "UsbConfig.xml"), Path.Combine(workingFolder, "UsbConfig.xml"));
             Directory.SetCurrentDirectory(workingFolder);
-            // The device's port is there before the program lists the ports.
+            // The device's port is there before the program lists the ports, and goes when the tests end.
             ReplaceDevice(null);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => StopDevice();
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => StopDevice();
 
             Exception failure = null;
             Thread uiThread = new Thread(() => { try { Run(output); } catch (Exception e) { failure = e; } });

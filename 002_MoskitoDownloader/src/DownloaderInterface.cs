@@ -88,10 +88,11 @@ namespace Moskito_Downloader
 
     void TimerTick(object sender, EventArgs e)
     {
+      bool running = _downloader.IsRunning();
       _textBox.AppendText(((VtxUtils.Log)_downloader.Log).PackToString());
       _progressTotal.Value = _downloader.GetCurrentProgress();
 
-      if (!_downloader.IsRunning())
+      if (!running)
       {
         _timer.Enabled = false;
         if (_downloader.Success)
