@@ -14,7 +14,7 @@ namespace Tests
             return menu.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
         }
 
-        private static ToolStripMenuItem Menu(Form form, int index)
+        internal static ToolStripMenuItem Menu(Form form, int index)
         {
             return (ToolStripMenuItem)form.MainMenuStrip.Items[index];
         }
@@ -71,7 +71,7 @@ namespace Tests
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Start")));
         }
 
-        private static T WaitFor<T>(Func<T> find) where T : class
+        internal static T WaitFor<T>(Func<T> find) where T : class
         {
             DateTime end = DateTime.Now.AddSeconds(20);
             T found;
@@ -97,25 +97,6 @@ namespace Tests
                 TestProgram.Find<Button>(dialog, b => b.Text == "Open").PerformClick();
             });
             WaitFor(() => TestProgram.Find<TextBox>(form, t => !t.Multiline && t.Text == package));
-        }
-
-        [Fact]
-        public void WarrantyAndAboutShowTheirLocalizedTextsUntilOk()
-        {
-            Form form = TestProgram.Form;
-            TestProgram.Ui(() => Menu(form, 3).PerformClick());
-            Form warranty = WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.WarrantyDialog>().FirstOrDefault(f => f.Visible));
-            Assert.Equal("Warranty", TestProgram.Ui(() => warranty.Text));
-            TestProgram.Ui(() => TestProgram.Find<Button>(warranty, b => b.Text == "OK").PerformClick());
-            Assert.False(TestProgram.Ui(() => warranty.Visible));
-
-            TestProgram.Ui(() => Menu(form, 4).PerformClick());
-            Form about = WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.AboutDialog>().FirstOrDefault(f => f.Visible));
-            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Version " + Application.ProductVersion)));
-            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Copyright (c) Pelrodor")));
-            Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<TextBox>(about, t => t.Text == ".NET runtime version: " + Environment.Version)));
-            TestProgram.Ui(() => TestProgram.Find<Button>(about, b => b.Text == "OK").PerformClick());
-            Assert.False(TestProgram.Ui(() => about.Visible));
         }
     }
 }
