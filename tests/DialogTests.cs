@@ -19,13 +19,13 @@ namespace Tests
         {
             Form form = TestProgram.Form;
             TestProgram.Ui(() => MainFormTests.Menu(form, 3).PerformClick());
-            Form warranty = MainFormTests.WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.WarrantyDialog>().FirstOrDefault(f => f.Visible));
+            Form warranty = TestProgram.WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.WarrantyDialog>().FirstOrDefault(f => f.Visible));
             Assert.Equal("Warranty", TestProgram.Ui(() => warranty.Text));
             TestProgram.Ui(() => TestProgram.Find<Button>(warranty, b => b.Text == "OK").PerformClick());
             Assert.False(TestProgram.Ui(() => warranty.Visible));
 
             TestProgram.Ui(() => MainFormTests.Menu(form, 4).PerformClick());
-            Form about = MainFormTests.WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.AboutDialog>().FirstOrDefault(f => f.Visible));
+            Form about = TestProgram.WaitFor(() => Application.OpenForms.OfType<Moskito_Downloader.AboutDialog>().FirstOrDefault(f => f.Visible));
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Version " + Application.ProductVersion)));
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Label>(about, l => l.Text == "Copyright (c) Pelrodor")));
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<TextBox>(about, t => t.Text == ".NET runtime version: " + Environment.Version)));

@@ -26,14 +26,6 @@ namespace Tests
             return package.Write();
         }
 
-        private static void WaitUntil(Func<bool> condition, int seconds = 60)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < end)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void VersionReadsTheDeviceReportIntoTheLog()
         {
@@ -190,7 +182,7 @@ namespace Tests
 
             Run run = Run.Click("Start", ApplicationPackage(null, 200000), Port, null, r =>
             {
-                WaitUntil(() => device.Application.Count > 0);
+                TestProgram.WaitUntil(() => device.Application.Count > 0);
                 Button cancel = TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Cancel"));
                 Assert.True(TestProgram.Ui(() => cancel.Enabled));
                 form.BeginInvoke(new MethodInvoker(cancel.PerformClick));
@@ -219,7 +211,7 @@ namespace Tests
                 return "No";
             }, r =>
             {
-                WaitUntil(() => device.Application.Count > 0);
+                TestProgram.WaitUntil(() => device.Application.Count > 0);
                 form.BeginInvoke(close);
             });
 
@@ -244,7 +236,7 @@ namespace Tests
             {
                 try
                 {
-                    WaitUntil(() => device.ApplicationValid && device.Commands.Count(c => c == "WMM;INFO") >= 2, 120);
+                    TestProgram.WaitUntil(() => device.ApplicationValid && device.Commands.Count(c => c == "WMM;INFO") >= 2, 120);
                     Assert.Equal("2.0.0", device.Versions["SW"]);
                 }
                 finally

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -71,16 +70,6 @@ namespace Tests
             Assert.NotNull(TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Start")));
         }
 
-        internal static T WaitFor<T>(Func<T> find) where T : class
-        {
-            DateTime end = DateTime.Now.AddSeconds(20);
-            T found;
-            while ((found = TestProgram.Ui(find)) == null && DateTime.Now < end)
-                Thread.Sleep(100);
-            Assert.NotNull(found);
-            return found;
-        }
-
         [Fact]
         public void BrowsePutsTheChosenPackageInThePathField()
         {
@@ -90,13 +79,13 @@ namespace Tests
             Button browse = TestProgram.Ui(() => TestProgram.Find<Button>(form, b => b.Text == "Browse..."));
             form.BeginInvoke(new MethodInvoker(browse.PerformClick));
 
-            Form dialog = WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal));
+            Form dialog = TestProgram.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal));
             TestProgram.Ui(() =>
             {
                 TestProgram.Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = package;
                 TestProgram.Find<Button>(dialog, b => b.Text == "Open").PerformClick();
             });
-            WaitFor(() => TestProgram.Find<TextBox>(form, t => !t.Multiline && t.Text == package));
+            TestProgram.WaitFor(() => TestProgram.Find<TextBox>(form, t => !t.Multiline && t.Text == package));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using Xunit;
 
 namespace Tests
 {
@@ -131,6 +132,27 @@ namespace Tests
             if (device != null)
                 device.Dispose();
             device = null;
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, for at most the given seconds.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition, int seconds = 60)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < end)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Waits until find, run on the UI thread, finds something, and returns it.
+        /// </summary>
+        public static T WaitFor<T>(Func<T> find) where T : class
+        {
+            T found = null;
+            WaitUntil(() => (found = Ui(find)) != null, 20);
+            return found;
         }
 
         /// <summary>
