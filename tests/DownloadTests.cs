@@ -44,7 +44,8 @@ namespace Tests
         public void StartFlashesTheApplicationTheOptionsAndTheWmm()
         {
             Device device = TestProgram.StartDevice();
-            string package = new Package { Application = Package.ApplicationFile("2.0.0"), MinSwVersion = "0.9.0", Options = Package.OptionsFile, Wmm = Package.WmmFile }.Write();
+            // Streamed: the sizes of the files are known only once they are read.
+            string package = new Package { Application = Package.ApplicationFile("2.0.0"), MinSwVersion = "0.9.0", Options = Package.OptionsFile, Wmm = Package.WmmFile, Streamed = true }.Write();
 
             Run run = Run.Click("Start", package, Port);
 
@@ -126,8 +127,9 @@ namespace Tests
             Run run = Run.Click("Version", null, Port, d => "Retry");
 
             Assert.True(run.Red, run.ToString());
-            Assert.Equal(2, run.Dialogs.Count);
-            Assert.All(run.Dialogs, d => Assert.Contains("Unable to connect", d.Text));
+            Assert.Equal(3, run.Dialogs.Count);
+            Assert.All(run.Dialogs.Take(2), d => Assert.Contains("Unable to connect", d.Text));
+            Assert.Equal("Error 8: Unable to connect to the device on " + Port + ".", run.Dialogs[2].Title + ": " + run.Dialogs[2].Text);
         }
 
         [Fact]
@@ -136,6 +138,11 @@ namespace Tests
             Device device = TestProgram.StartDevice(d => d.Versions["PROD"] = "OTHER");
             Run run = Run.Click("Start", new Package { Options = Package.OptionsFile }.Write(), Port);
             Assert.True(run.Red, run.ToString());
+            Assert.Equal("Error 17", run.Dialogs.Single().Title);
+            Assert.Empty(device.Configuration);
+
+            // A product ending in '*' takes only the products that start with the rest.
+            run = Run.Click("Start", new Package { Options = Package.OptionsFile, Product = "MOSK*" }.Write(), Port);
             Assert.Equal("Error 17", run.Dialogs.Single().Title);
             Assert.Empty(device.Configuration);
 

@@ -39,6 +39,17 @@ namespace Tests
                 Assert.NotEqual("", Moskito_Library.Localization.Instance.GetText(key));
             Assert.NotEqual("", Nucleus_Library.LanguageData.Instance.GetText("DownloadProgress"));
 
+            // A defaults file without a package names none.
+            File.WriteAllText("DownloaderDefaults.xml", "<Defaults/>");
+            try
+            {
+                Assert.Null(TestProgram.Ui(() => typeof(Moskito_Downloader.MainForm).GetMethod("LoadDefaultPackageName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null)));
+            }
+            finally
+            {
+                File.Delete("DownloaderDefaults.xml");
+            }
+
             // A second start, while one runs, opens no second window.
             int windows = TestProgram.Ui(() => Application.OpenForms.Count);
             using (new VtxUtils.SingleProgramInstance("PelrodorMoskitoDl"))

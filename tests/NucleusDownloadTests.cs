@@ -109,6 +109,7 @@ namespace Tests
         public void NucleusVerifyFailuresEndTheRunWithProgrammingFailed()
         {
             foreach (var fault in new[] { Tuple.Create("mc-verify", new Package { NucleusApplication = Package.NucleusApplicationFile("3.0.0") }),
+                                          Tuple.Create("mc-config", new Package { NucleusApplication = Package.NucleusApplicationFile("3.0.0") }),
                                           Tuple.Create("param", new Package { NucleusOptions = Package.ParameterFile }),
                                           Tuple.Create("dsp-echo", new Package { Dsp = Package.DspFile("4.0.0") }) })
             {

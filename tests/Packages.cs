@@ -23,6 +23,8 @@ namespace Tests
         public string Dmc, DmcVersion = "5.0.0";
         public bool WithMd5 = true;
         public string Md5;
+        /// <summary>Written through a stream that cannot seek, so the entries carry data descriptors.</summary>
+        public bool Streamed;
 
         public static string ApplicationFile(string version, int size = 200)
         {
@@ -143,7 +145,8 @@ namespace Tests
             }
             meta.Append("</package>\r\n");
 
-            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            // A hash passes the bytes through unchanged; the stream it is in cannot seek.
+            using (ZipArchive zip = Streamed ? new ZipArchive(new CryptoStream(File.Create(path), MD5.Create(), CryptoStreamMode.Write), ZipArchiveMode.Create) : ZipFile.Open(path, ZipArchiveMode.Create))
             {
                 foreach (var file in new[] { Tuple.Create("meta.xml", meta.ToString()) }.Concat(files))
                 {

@@ -24,12 +24,29 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEnabledPartWithNothingToDoCountsAsNotStartedInTheNucleusProgress()
+        {
+            Progress.Instance.Reset();
+            Progress.Instance.Enable(Progress.Type.Dsp, 0);
+            Progress.Instance.IncProgress(Progress.Type.Info, 3);
+
+            // Info (weight 5) done, Dsp (weight 35) at 0: 5 of 40.
+            Assert.Equal(12, Progress.Instance.GetCurrentProgress());
+            Assert.Equal(0, Progress.Instance.GetCurrentProgress(Progress.Type.Dsp));
+            Progress.Instance.Reset();
+        }
+
+        [Fact]
         public void AParameterLineThatIsNotStrictlyWrittenIsAParseError()
         {
             List<ParamFileHandler.Item> items = new List<ParamFileHandler.Item>();
             ParamFileHandler.ParseParamFile(">Zs1,100\r\n>Zs1,150\r\n>Zs2,200\r\n", items);
             // The last value of an id wins.
             Assert.Equal(new[] { "1:150;", "2:200;" }, items.ConvertAll(i => i.ToString()));
+
+            // The last line needs no line break.
+            ParamFileHandler.ParseParamFile(">Zs1,100\r\n>Zs2,200", items);
+            Assert.Equal(new[] { "1:100;", "2:200;" }, items.ConvertAll(i => i.ToString()));
 
             NucleusException error = Assert.Throws<NucleusException>(() => ParamFileHandler.ParseParamFile(">Zs1,100\r\n> Zs 2, 200\r\n", items));
             Assert.Equal(NucleusException.ErrorCode.ParseError, error.ActiveCode);

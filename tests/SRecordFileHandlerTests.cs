@@ -36,6 +36,28 @@ namespace Tests
         }
 
         [Fact]
+        public void BlankLinesAreSkippedOrRefusedAndAMissingTerminatorRefused()
+        {
+            // The DMC's S2 file converts as it does without its blank line.
+            string dmc = Package.DmcFile("5.0.0");
+            byte[] image, imageWithBlank;
+            Assert.True(SRecordFileHandler.ConvertS2FileToBinFile(dmc, out image));
+            Assert.True(SRecordFileHandler.ConvertS2FileToBinFile(dmc.Insert(dmc.IndexOf("\r\n") + 2, "\r\n"), out imageWithBlank));
+            Assert.Equal(image, imageWithBlank);
+
+            // The Nucleus application's configuration bytes are read past a blank line.
+            Assert.Equal(2, Nucleus_Library.IntelHexFileHandler.ConvertToConfigBytes(Package.NucleusApplicationFile("3.0.0") + "\r\n").Count);
+
+            // A DSP file with a blank line, or without its S9 record, is refused.
+            string dsp = Package.DspFile("4.0.0"), binary;
+            foreach (string file in new[] { dsp.Insert(dsp.IndexOf("\r\n") + 2, "\r\n"), dsp.Substring(0, dsp.IndexOf("S9")) })
+            {
+                Assert.False(Nucleus_Library.SRecordFileHandler.ConvertS1FileToBinFile(file, out binary));
+                Assert.Null(binary);
+            }
+        }
+
+        [Fact]
         public void RejectsABadLineChecksum()
         {
             string content = Good.Substring(0, Good.IndexOf("S6"));

@@ -54,6 +54,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AChannelWhoseInterfaceCannotBeClaimedIsLeftClosed()
+        {
+            TestProgram.StartDevice();
+            Environment.SetEnvironmentVariable(Setting, "0483:5740:" + TestProgram.DevicePort);
+            try
+            {
+                var devices = new[] { new System.Collections.Generic.KeyValuePair<int, int>(0x0483, 0x5740) };
+                CommLib.ICommChannel channel = CommLib.CommFactory.CreateUsbChannel(new CommLib.CommConfig.UsbConfig(devices, 2, 0x81, 0x01));
+
+                Assert.Throws<CommLib.ChannelError>(() => channel.Open());
+                Assert.False(channel.IsOpen);
+                channel.Close();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(Setting, null);
+            }
+        }
+
+        [Fact]
         public void WithoutAUsbDeviceTheErrorNamesTheConfiguredDevices()
         {
             TestProgram.StartDevice();

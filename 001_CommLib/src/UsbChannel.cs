@@ -112,27 +112,35 @@ namespace CommLib
 
             if (device == null)
                 throw new ChannelError("Moskito USB Device not found or disconnected: {0}", devId);
-            // The device goes into the static list before the driver and interface checks, so a
-            // throw further down leaves it in the list until Close is called.
+            // The device goes into the static list before the driver and interface checks; a
+            // throw further down closes it and takes it out of the list again.
             devices.Add(device);
-            wholeDevice = device as IUsbDevice;
+            try
+            {
+                wholeDevice = device as IUsbDevice;
 
-            if (wholeDevice == null)
-                throw new ChannelError("Bad USB device driver. Not all required features are supported for device: {0}", devId);
+                if (wholeDevice == null)
+                    throw new ChannelError("Bad USB device driver. Not all required features are supported for device: {0}", devId);
 
-            // Configuration 1 must be selected before the interface can be claimed.
-            wholeDevice.SetConfiguration(1);
-            if (!wholeDevice.ClaimInterface(config.interfaceIdx))
-                throw new ChannelError("Could not claim USB device interface. Device: {0}, interface: {1}", devId, config.interfaceIdx);
+                // Configuration 1 must be selected before the interface can be claimed.
+                wholeDevice.SetConfiguration(1);
+                if (!wholeDevice.ClaimInterface(config.interfaceIdx))
+                    throw new ChannelError("Could not claim USB device interface. Device: {0}, interface: {1}", devId, config.interfaceIdx);
 
-            // The endpoint numbers from the config are cast to a byte, so only the low 8 bits are
-            // kept (for example 0x81 becomes ReadEndpointID 0x81).
-            reader = device.OpenEndpointReader((ReadEndpointID)(byte)config.readEndPoint);
-            writer = device.OpenEndpointWriter((WriteEndpointID)(byte)config.writeEndPoint);
-            if (reader == null)
-                throw new ChannelError("Could not open USB device reader endpoint. Device: {0}, endpoint: {1:X2}", devId, config.readEndPoint);
-            if (writer == null)
-                throw new ChannelError("Could not open USB device writer endpoint. Device: {0}, endpoint: {1:X2}", devId, config.writeEndPoint);
+                // The endpoint numbers from the config are cast to a byte, so only the low 8 bits
+                // are kept (for example 0x81 becomes ReadEndpointID 0x81).
+                reader = device.OpenEndpointReader((ReadEndpointID)(byte)config.readEndPoint);
+                writer = device.OpenEndpointWriter((WriteEndpointID)(byte)config.writeEndPoint);
+                if (reader == null)
+                    throw new ChannelError("Could not open USB device reader endpoint. Device: {0}, endpoint: {1:X2}", devId, config.readEndPoint);
+                if (writer == null)
+                    throw new ChannelError("Could not open USB device writer endpoint. Device: {0}, endpoint: {1:X2}", devId, config.writeEndPoint);
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
 
             // Enable reception and add buffering and data receivement signaling.
             reader.DataReceivedEnabled = true;
@@ -148,19 +156,26 @@ namespace CommLib
         // Close connection to USB device.
         public void Close()
         {
-            // Endpoint teardown happens only while the device reports itself open. The fields are
-            // reset in every case, so Close can be called more than once.
+            // Endpoint teardown happens only while the device reports itself open, and only for the
+            // parts that an Open which threw did get to. The fields are reset in every case, so
+            // Close can be called more than once.
             if (IsOpen)
             {
-                reader.DataReceivedEnabled = false;
+                if (reader != null)
+                    reader.DataReceivedEnabled = false;
                 // Stopping reception and aborting pending transfers before Dispose keeps the data
                 // event from firing into a disposed reader.
-                reader.Abort();
-                writer.Abort();
+                if (reader != null)
+                    reader.Abort();
+                if (writer != null)
+                    writer.Abort();
                 
-                reader.Dispose();
-                writer.Dispose();
-                wholeDevice.ReleaseInterface(config.interfaceIdx);
+                if (reader != null)
+                    reader.Dispose();
+                if (writer != null)
+                    writer.Dispose();
+                if (wholeDevice != null)
+                    wholeDevice.ReleaseInterface(config.interfaceIdx);
                 device.Close();
             }
             // Removing a null device after a failed Open is harmless, because List.Remove just
@@ -228,13 +243,11 @@ namespace CommLib
         // Read 1 byte from the channel - not thread safe - return -1 if none is present.
         public int ReadByte()
         {
-            // The count is checked outside the lock. The receive handler only appends, so the
-            // count can only grow before the read that follows.
-            if (BytesToRead < 1) return -1;
-
+            // The count is checked under the lock that the receive handler appends under.
             var bytes = new byte[1];
             lock (this)
             {
+                if (BytesToRead < 1) return -1;
                 buffer.Read(bytes, 0, 1);
             }
             return bytes[0];

@@ -48,13 +48,14 @@ namespace Moskito_Downloader
         }
 
         /// <summary>
-        /// Clears the abort flag and the change flag before the thread starts, so state from a
-        /// previous run is not read.
+        /// Clears the abort flag, the change flag and the success flag before the thread starts, so
+        /// state from a previous run is not read.
         /// </summary>
         public void StartDownload()
         {
             Interface.DownloadAborted = false;
             _successChanged = false;
+            _success = false;
 
             ThreadStart threadStart = Download;
             _thread = new Thread( threadStart );
@@ -274,12 +275,12 @@ namespace Moskito_Downloader
                     {
                         iRetry--;
                         // A timeout while DeviceInformation is the only step prompts the user.
-                        // Confirming gives iRetry = 2, then 1; after that the loop stops.
+                        // Confirming gives iRetry = 2, then 1; after that the timeout is thrown.
                         if( steps.Count == 1 && step.GetType() == typeof( DeviceInformation ) && MoskitoException.IsError( exception, MoskitoException.ErrorCode.UnableToConnect ) )
                         {
                             if( iAttempt == 0 )
                             {
-                                return;
+                                throw exception;
                             }
 
                             if( !FormMessage.ShowMessage( MoskitoException.ErrorCode.UnableToConnect, exception ) )

@@ -9,11 +9,6 @@ namespace Moskito_Downloader
   internal class ErrorBox : Form
   {
     private MoskitoException _exception;
-    /// <summary>
-    /// Shared by all error boxes: it is set on close and read by the caller that queued the dialog
-    /// from a worker thread.
-    /// </summary>
-    private static bool token = false;
 
     private PictureBox _errorPicture;
     private Label _errorLabel;
@@ -114,7 +109,6 @@ namespace Moskito_Downloader
       ShowIcon = false;
       Text = Localization.Instance.GetText(Localization.Key.ErrorBox_Title);
       Shown += new EventHandler(ErrorBox_Shown);
-      FormClosed += new FormClosedEventHandler(ErrorBox_Closed);
       // Equal to the client size set above, so the form can grow but never shrinks below its
       // designed layout.
       MinimumSize = new System.Drawing.Size(336, 464);
@@ -129,14 +123,6 @@ namespace Moskito_Downloader
       _errorLabel.Text = _exception.ErrorIdText;
       _reason.DocumentText = _exception.ReasonHtml;
       _actions.DocumentText = _exception.ActionHtml;
-      // Cleared again when shown, so a close flag left from an earlier box cannot end a waiting
-      // caller's loop early.
-      token = false;
-    }
-    private void ErrorBox_Closed(object sender, FormClosedEventArgs e)
-    {
-      // Releases a worker thread spinning in ShowModal.
-      token = true;
     }
 
     public static void ShowModal(MoskitoException exception, Form parent = null)
@@ -148,19 +134,8 @@ namespace Moskito_Downloader
       }
       if (parent.InvokeRequired)
       {
-        // BeginInvoke does not wait, so the worker thread blocks below on the shared token until
-        // the queued dialog closes.
-        parent.BeginInvoke(new MethodInvoker(delegate { ShowModal(exception, parent); }));
-
-        while (!token)
-        {
-          // Sleep(0) yields the rest of the time slice, but the loop still busy-waits and keeps a
-          // core occupied.
-          System.Threading.Thread.Sleep(0);
-        }
-
-        // Reset so the next call from a worker thread waits for its own dialog.
-        token = false;
+        // Invoke waits until the dialog, shown modally on the UI thread, has closed.
+        parent.Invoke(new MethodInvoker(delegate { ShowModal(exception, parent); }));
         return;
       }
 

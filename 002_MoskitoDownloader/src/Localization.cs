@@ -49,8 +49,11 @@ namespace Moskito_Downloader
         if (Enum.IsDefined(typeof(Key), key))
         {
           Key newKey = (Key)Enum.Parse(typeof(Key), key, true);
-          // Dictionary.Add throws when the same id appears twice within one language.
-          strings.Add(newKey, value);
+          // An id given twice within one language is reported as redundant.
+          if (strings.ContainsKey(newKey))
+            exception.AddRedundantString(name, key);
+          else
+            strings.Add(newKey, value);
         }
         else
         {

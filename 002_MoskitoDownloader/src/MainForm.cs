@@ -230,7 +230,8 @@ namespace Moskito_Downloader
         return null;
       }
 
-      return doc.SelectSingleNode("//Defaults/Package").InnerText;
+      XmlNode package = doc.SelectSingleNode("//Defaults/Package");
+      return package == null ? null : package.InnerText;
     }
 
     private void InitCommLib()

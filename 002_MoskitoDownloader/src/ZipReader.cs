@@ -19,17 +19,15 @@ namespace Moskito_Downloader
                 {
                     if( entry.Name == fileName )
                     {
-                        // Uses the size recorded in the entry header; the length is cast to int
-                        // below, so entries are expected to stay under 2 GB.
-                        byte[] targetFile = new byte[entry.Size];
-
-                        // A single Read call must return the whole entry; a short read is reported
-                        // as a decompression error.
-                        int readCount = zipInput.Read( targetFile, 0, (int)entry.Size );
-                        if( readCount != entry.Size )
+                        // Reads to the entry's end, as the size is unknown (-1) in an archive written
+                        // with data descriptors; a known size that differs is reported as a
+                        // decompression error.
+                        MemoryStream targetFile = new MemoryStream();
+                        zipInput.CopyTo( targetFile );
+                        if( entry.Size >= 0 && targetFile.Length != entry.Size )
                             throw new Exception( "Decompression error." );
 
-                        return targetFile;
+                        return targetFile.ToArray();
                     }
                 }
 

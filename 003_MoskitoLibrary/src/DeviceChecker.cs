@@ -205,11 +205,12 @@ namespace Moskito_Library
                 throw new MoskitoException( MoskitoException.ErrorCode.DeviceTypeMismatched );
             string deviceType = buf.Substring( m1, m2 - m1 );
 
-            // Any DeviceType that starts or ends with '*' accepts every product ID. Otherwise the
-            // match must be exact.
+            // A DeviceType that starts with '*' accepts the product IDs ending in the rest of it, one
+            // that ends with '*' those starting with the rest of it. Otherwise the match must be
+            // exact.
             if( deviceType != this._deviceType &&
-                !this._deviceType.StartsWith("*") &&
-                !this._deviceType.EndsWith("*") )
+                !( this._deviceType.StartsWith("*") && deviceType.EndsWith(this._deviceType.TrimStart('*')) ) &&
+                !( this._deviceType.EndsWith("*") && deviceType.StartsWith(this._deviceType.TrimEnd('*')) ) )
             {
                 throw new MoskitoException( MoskitoException.ErrorCode.DeviceTypeMismatched );
             }

@@ -244,9 +244,8 @@ namespace Moskito_Library
                 // Check checkSum
                 fields = line.Split('*');
                 int csum, n;
-                // Uses the text after the first '*'. A line with no '*' throws
-                // IndexOutOfRangeException, and that is not caught here.
-                if (!int.TryParse(fields[1], System.Globalization.NumberStyles.HexNumber, null, out csum))
+                // Uses the text after the first '*'; a line with no '*' fails.
+                if (fields.Length < 2 || !int.TryParse(fields[1], System.Globalization.NumberStyles.HexNumber, null, out csum))
                 {
                     return false;
                 }

@@ -617,6 +617,10 @@ namespace Moskito_Library
                 // Reads a whole page. Compare this at local level.
 				if(ReadPage(correctAddress, ref tempData) == false)
 				{
+					if (VtxUtils.Interface.DownloadAborted)
+					{
+						return;
+					}
 					MoskitoException ex = new MoskitoException(MoskitoException.ErrorCode.DmcVerifyPageFailed);
 					// address[0] is the low byte. Example: {00, A0, 0F} gives 0x0FA000.
 					int fullAddress = (correctAddress[2] << 16) + (correctAddress[1] << 8) + correctAddress[0];

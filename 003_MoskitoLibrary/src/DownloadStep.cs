@@ -63,7 +63,7 @@ namespace Moskito_Library
         public int ProgressStep
         {
             get { return _progressStep; }
-            set { _progressStep = value; }
+            set { _progressStep = Math.Max(0, Math.Min(ProgressStepCount, value)); }
         }
         public float WeightedProgressStep
         {

@@ -69,8 +69,10 @@ namespace Moskito_Library
             finally
             {
                 // Stops the endless sync loop whether the download succeeded, failed or was
-                // aborted.
+                // aborted, then copies what came after its last pass.
                 thread.Abort();
+                Log.Append( _nucleusLog.PackToString() );
+                ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.Dsp );
             }
 
         }

@@ -93,9 +93,8 @@ namespace Moskito_Library
                 }
             }
 
-            // The requested name is passed on even when the fallback language was picked. The two
-            // libraries can then hold different names.
-            Nucleus_Library.LanguageData.Instance.activeLanguage = name;
+            // The name of the language taken, the fallback included, is passed on.
+            Nucleus_Library.LanguageData.Instance.activeLanguage = activeLanguage.Name;
 
             // Start relocalization
             foreach (LocalizedControl lc in localizedControls)
@@ -397,9 +396,11 @@ namespace Moskito_Library
                 if (Enum.IsDefined(typeof(Key), key))
                 {
                     Key wholeKey = (Key)Enum.Parse(typeof(Key), key, true);
-                    // Dictionary.Add throws on a duplicate id within one language. That exception
-                    // escapes the constructor.
-                    strings.Add(wholeKey, value);
+                    // An id given twice within one language is reported as redundant.
+                    if (strings.ContainsKey(wholeKey))
+                        exception.AddRedundantString(this.name, key);
+                    else
+                        strings.Add(wholeKey, value);
                 }
                 else
                 {

@@ -397,7 +397,17 @@ namespace Moskito_Library
                     };
 
 
+                    // The echoed line can come before the acknowledge, so reading goes on until a
+                    // "+" is in or the timeout rings.
                     response = sp.ReadExisting();
+                    while (!response.Contains("+") && !timeout.Rang())
+                    {
+                        response += sp.ReadExisting();
+                    }
+                    if (VtxUtils.Interface.DownloadAborted)
+                    {
+                        return;
+                    }
                     if (!response.Contains("+"))
                     {
                         throw new MoskitoException( MoskitoException.ErrorCode.CommunicationError);

@@ -144,7 +144,7 @@ namespace Moskito_Library
                 channel.Open();
                 // Any failure here is ignored. With the bootloader running the send fails, and
                 // detection still follows.
-                channel.SendCommand(">SYS;INFO");
+                channel.SendCommand(">SYS;INFO\r");
                 VtxUtils.Interface.Sleep(250);
             }
             catch(Exception)

@@ -65,6 +65,8 @@ namespace Moskito_Library
             finally
             {
                 thread.Abort();
+                this.Log.Append( _nucleusLog.PackToString() );
+                this.ProgressStep = Nucleus_Library.Progress.Instance.GetCurrentProgress( Nucleus_Library.Progress.Type.Mc );
             }
         }
 
@@ -181,7 +183,8 @@ namespace Moskito_Library
 
                         Log.AppendLine(Nucleus_Library.LanguageData.Instance.GetText("Done"));
                         Log.Append(Nucleus_Library.LanguageData.Instance.GetText("MC.ConfigBytesVerify"));
-                        // A failed config check is only logged as "Failed". It does not throw.
+                        // A failed config check is logged as "Failed" and ends the step as a
+                        // programming failure.
                         bool configVerifyResult = downloader.VerifyConfigBits( configBytes );
 
                         if( VtxUtils.Interface.DownloadAborted )
@@ -197,6 +200,7 @@ namespace Moskito_Library
                         else
                         {
                             Log.Append(Nucleus_Library.LanguageData.Instance.GetText("Failed") + "\r\n");
+                            throw new MoskitoException( MoskitoException.ErrorCode.ProgrammingFailed );
                         }
                     }
 

@@ -49,6 +49,8 @@ namespace Moskito_Library
             finally
             {
                 nucleusLogThread.Abort();
+                this.Log.Append(_nucleusLog.PackToString());
+                ProgressStep = Progress.Instance.GetCurrentProgress(Progress.Type.Param);
             }
         }
 

@@ -321,13 +321,14 @@ namespace Moskito_Library
                 string line;
                 while( (line = sr.ReadLine()) != null )
                 {
-                    fileLines.Add(line);
+                    // Blank lines, which the validation accepts, are skipped.
+                    if( line.Length > 0 )
+                        fileLines.Add(line);
                 }
             }
 
             foreach( string line in fileLines )
             {
-                // An empty line throws here, because line[0] is read without a length check.
                 if( line[0] != 'S' )
                     return false;
 

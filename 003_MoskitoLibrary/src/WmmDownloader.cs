@@ -120,6 +120,7 @@ namespace Moskito_Library
             // Clears the stored model before the coefficient lines are sent, so no old values stay
             // mixed in.
             sp.SendCommand(">WMM;CLR\r");
+            ProgressStep += 1;
             VtxUtils.Interface.Sleep(500);
             if (!sp.ReadExisting().Contains("<OK"))
             {

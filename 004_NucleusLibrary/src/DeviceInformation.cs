@@ -29,6 +29,8 @@ namespace Nucleus_Library
 				// Wait for response
 				while (!stopWaiting.Rang())
 					Interface.Sleep(10);
+				if (Interface.DownloadAborted)
+					return content;
 
 				Progress.Instance.IncProgress(Progress.Type.Info);
 

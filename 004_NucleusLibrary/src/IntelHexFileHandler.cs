@@ -213,6 +213,11 @@ namespace Nucleus_Library
 
                 while ((line = stringReader.ReadLine()) != null)
                 {
+                    if (line.Trim() == String.Empty)
+                    {
+                        continue;
+                    }
+
                     // One line in an Intel HEX record:
                     //  ":" + LL(2) + AAAA(4) + TT(2) + DD(2*LL) + CC(2)
                     //  LL = The length of the data

@@ -70,7 +70,7 @@ namespace Nucleus_Library
         public static void ParseParamFile(string fileContent, List<Item> list)
         {
             // Loading is implemented using .NET regular expressions
-            Regex r = new Regex(@">Zs(?<id>\d+),(?<value>\d+)\r");
+            Regex r = new Regex(@">Zs(?<id>\d+),(?<value>\d+)(\r|$)");
 
             MatchCollection mc = r.Matches(fileContent);
 

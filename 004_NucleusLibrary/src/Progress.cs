@@ -139,7 +139,9 @@ namespace Nucleus_Library
 
         public void IncMaxProgress(Type type, int addMaxProgress)
         {
+            this._mutex.WaitOne();
             this.Item(type).MaxProgress = this.Item(type).MaxProgress + addMaxProgress;
+            this._mutex.ReleaseMutex();
         }
 
         /// <summary>

@@ -71,10 +71,10 @@ namespace Nucleus_Library
 		}
 		public float GetProgressRatio()
 		{
-			// The ratio is clamped to the range 0 to 1. When MaxProgress is 0, 0/0 gives NaN, and
-			// Math.Max/Min pass NaN through. A positive progress over 0 gives infinity, which is
-			// clamped to 1.
-			return Math.Max(0.0f, Math.Min(1.0f, Convert.ToSingle(_progress) / Convert.ToSingle(_maxProgress)));
+			// The ratio is clamped to the range 0 to 1. When MaxProgress is 0, 0/0 gives NaN, which
+			// counts as 0. A positive progress over 0 gives infinity, which is clamped to 1.
+			float ratio = Convert.ToSingle(_progress) / Convert.ToSingle(_maxProgress);
+			return float.IsNaN(ratio) ? 0.0f : Math.Max(0.0f, Math.Min(1.0f, ratio));
 		}
 		private float _weight;
 		public float Weight

@@ -20,13 +20,13 @@ namespace Nucleus_Library
         private static int GetTotalDataLength(string fileContent)
         {
             // Sums the data octets of S1 records only; S0 is skipped, S9 ends the count, and any
-            // other record type or a line not starting with 'S' gives -1.
+            // other record type, a line not starting with 'S' or a missing S9 gives -1.
             int totalDataLength;
             string line;
             using (StringReader sr = new StringReader(fileContent))
             {
                 totalDataLength = 0;
-                while ((line = sr.ReadLine())[0] == 'S')
+                while ((line = sr.ReadLine()) != null && line.Length > 0 && line[0] == 'S')
                 {
                     switch (line[1])
                     {
@@ -127,7 +127,7 @@ namespace Nucleus_Library
             {
                 string line;
                 bool firstLine = true;
-                while ((line = sr.ReadLine())[0] == 'S')
+                while ((line = sr.ReadLine()) != null && line.Length > 0 && line[0] == 'S')
                 {
                     switch (line[1])
                     {
@@ -357,6 +357,10 @@ namespace Nucleus_Library
             // overflow ?
             if (address > pageAddress)
             {
+                if (pageIndex + 1 >= pages.Count)
+                {
+                    return false;
+                }
                 page = pages[pageIndex + 1];
                 if (page.address != pageAddress)
                 {
@@ -405,7 +409,7 @@ namespace Nucleus_Library
                     }
 
                     // test file format
-                    if (line[0] != 'S')
+                    if (line.Length == 0 || line[0] != 'S')
                     {
                         return false;
                     }

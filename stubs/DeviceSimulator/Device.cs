@@ -293,6 +293,12 @@ namespace DeviceSimulator
             }
             string command = line.ToString().Trim();
             line.Clear();
+            if (loading && command.StartsWith("S"))
+            {
+                // A record line is echoed first; its answer follows once it is written.
+                Send(command + "\n");
+                Thread.Sleep(20);
+            }
             if (command.Length > 0)
                 Send(Bootloader(command) + "\n");
         }

@@ -157,7 +157,7 @@ namespace DeviceSimulator
                     SendFrame(command.Take(5).Concat(data).ToArray());
                     break;
                 case 7:
-                    ConfigurationBytes[command[2]] = command[5];
+                    ConfigurationBytes[command[2]] = (byte)(command[5] ^ (device.Faults.Contains("mc-config") ? 0x01 : 0x00));
                     SendFrame(7);
                     break;
                 case 6:

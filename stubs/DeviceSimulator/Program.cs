@@ -2,7 +2,7 @@
 //   mono DeviceSimulator.exe /dev/ttyUSB7 [--version TAG=VALUE]... [--bootloader NAME VERSION]
 //        [--mc-bootloader MAJOR.MINOR] [--fault NAME]...
 // TAG is one of PROD, ART, OPTART, SERIALNR, SW, OPT, HW, LRFSW, LRFDSP, DMCSW; faults: silent
-// (answers nothing), mc-verify, param, dsp-echo, dmc-verify,
+// (answers nothing), mc-verify, mc-config, param, dsp-echo, dmc-verify,
 // dmc-silent. It runs until it is stopped (Ctrl+C or kill).
 using System;
 using System.Threading;

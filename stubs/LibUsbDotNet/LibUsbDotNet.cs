@@ -140,9 +140,10 @@ namespace LibUsbDotNet
             return IsOpen;
         }
 
+        /// <summary>The device has the two interfaces of a serial device: 0 (control) and 1 (data).</summary>
         public bool ClaimInterface(int interfaceID)
         {
-            return IsOpen;
+            return IsOpen && interfaceID >= 0 && interfaceID <= 1;
         }
 
         public bool ReleaseInterface(int interfaceID)
