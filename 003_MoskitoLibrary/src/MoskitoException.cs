@@ -111,10 +111,9 @@ namespace Moskito_Library
 
                 realReasonHtml += "</p></body></html>";
 
-                // Remove \r and \n for simplicity. Is there a problem with this?
-                // Yes, I get \\n instead of \n, and thus both \\r and \\n are 
-                // replaced..
-                return realReasonHtml.Replace("\r", "").Replace("\\r", "").Replace("\n", "").Replace("\\n", "").Trim();
+                // Remove \r and \n for simplicity. The texts' escaped \\r and \\n are line breaks
+                // since they were loaded, so a backslash in a parameter, such as a path, stays.
+                return realReasonHtml.Replace("\r", "").Replace("\n", "").Trim();
             }
         }
 
