@@ -13,17 +13,27 @@ namespace Tests
     {
         private const string Setting = "MOSKITO_USB_DEVICE";
 
-        private static Run ClickOverUsb(string button, string package)
+        /// <summary>
+        /// Runs the action while the LibUsbDotNet stand-in lists its device.
+        /// </summary>
+        private static void OverUsb(Action action)
         {
             Environment.SetEnvironmentVariable(Setting, "0483:5740:" + TestProgram.DevicePort);
             try
             {
-                return Run.Click(button, package, "USB");
+                action();
             }
             finally
             {
                 Environment.SetEnvironmentVariable(Setting, null);
             }
+        }
+
+        private static Run ClickOverUsb(string button, string package)
+        {
+            Run run = null;
+            OverUsb(() => run = Run.Click(button, package, "USB"));
+            return run;
         }
 
         [Fact]
@@ -57,20 +67,15 @@ namespace Tests
         public void AChannelWhoseInterfaceCannotBeClaimedIsLeftClosed()
         {
             TestProgram.StartDevice();
-            Environment.SetEnvironmentVariable(Setting, "0483:5740:" + TestProgram.DevicePort);
-            try
-            {
-                var devices = new[] { new System.Collections.Generic.KeyValuePair<int, int>(0x0483, 0x5740) };
-                CommLib.ICommChannel channel = CommLib.CommFactory.CreateUsbChannel(new CommLib.CommConfig.UsbConfig(devices, 2, 0x81, 0x01));
+            var devices = new[] { new System.Collections.Generic.KeyValuePair<int, int>(0x0483, 0x5740) };
+            CommLib.ICommChannel channel = CommLib.CommFactory.CreateUsbChannel(new CommLib.CommConfig.UsbConfig(devices, 2, 0x81, 0x01));
 
+            OverUsb(() =>
+            {
                 Assert.Throws<CommLib.ChannelError>(() => channel.Open());
                 Assert.False(channel.IsOpen);
                 channel.Close();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(Setting, null);
-            }
+            });
         }
 
         [Fact]
