@@ -233,7 +233,7 @@ namespace Tests
         public void TheCommandLineStartsTheDownloadByItself()
         {
             Device device = TestProgram.StartDevice();
-            string program = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_MoskitoDownloader", "bin", "Debug"));
+            string program = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Moskito_Downloader", "bin", "Debug"));
             ProcessStartInfo start = new ProcessStartInfo("mono", "Moskito_Downloader.exe \"" + ApplicationPackage() + "\" " + Port)
             {
                 WorkingDirectory = program,
