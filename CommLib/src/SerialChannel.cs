@@ -100,8 +100,7 @@ namespace CommLib
 
             try
             {
-                var result = sp.ReadByte();
-                return result;
+                return sp.ReadByte();
             }
             finally
             {

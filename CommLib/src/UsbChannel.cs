@@ -17,10 +17,6 @@ namespace CommLib
         // Constants
         private const int ReadTimeout = 1000;         // milliseconds
         private const int WriteTimeout = 2000;        // milliseconds
-        /// <summary>
-        /// BufferSize is not referenced; the stream below is created with a literal capacity of
-        /// 4096 instead.
-        /// </summary>
         private const int BufferSize = 4096;          // bytes
 
         // Setup
@@ -40,7 +36,7 @@ namespace CommLib
 
         // Buffer shared by reader and writer - used a buffer stream as to keep
         // and control the order of received data and number of bytes remaining.
-        private MemoryStream buffer = new MemoryStream(4096);
+        private MemoryStream buffer = new MemoryStream(BufferSize);
 
         // Instances are created by a factory.
         public UsbChannel(CommConfig.UsbConfig usbConfig)
