@@ -101,11 +101,11 @@ namespace CommLib
         // Config manager class which contains and manages supported device types with parameters.
         public class ConfigManager
         {
-            public void CreateConfigItem(int name, SerialConfig serialCfg, UsbConfig usbCfg)
+            public void CreateConfigItem(int id, SerialConfig serialCfg, UsbConfig usbCfg)
             {
-                var item = new ConfigItem(name, serialCfg, usbCfg);
+                var item = new ConfigItem(id, serialCfg, usbCfg);
                 // Dictionary.Add throws ArgumentException when the id is already registered.
-                items.Add(name, item);
+                items.Add(id, item);
             }
 
             public void GetConfig(int id, out SerialConfig serialCfg, out UsbConfig usbCfg)
