@@ -35,7 +35,7 @@ namespace Moskito_Downloader
       /// </summary>
       /// <param name="key">the key for the string</param>
       /// <param name="value">the string</param>
-      public void Add(string key, string value, ErrorList exception)
+      public void Add(string key, string value, ErrorList errors)
       {
         // Replace version wildcard with actual version number
         value = value.Replace("{version}", Application.ProductVersion);
@@ -51,16 +51,16 @@ namespace Moskito_Downloader
           Key newKey = (Key)Enum.Parse(typeof(Key), key, true);
           // An id given twice within one language is reported as redundant.
           if (strings.ContainsKey(newKey))
-            exception.AddRedundantString(name, key);
+            errors.AddRedundantString(name, key);
           else
             strings.Add(newKey, value);
         }
         else
         {
-          exception.AddRedundantString(name, key);
+          errors.AddRedundantString(name, key);
         }
       }
-      public void FillExceptionWithMissingKeys(ErrorList exception)
+      public void FillErrorListWithMissingKeys(ErrorList errors)
       {
         // Check if the String enum is exactly filled with the same keys as the strings dictionary.
         foreach (Key e in Enum.GetValues(typeof(Key)))
@@ -68,7 +68,7 @@ namespace Moskito_Downloader
           if (!strings.ContainsKey(e))
           {
             // Each Key with no entry in this language is reported once, by its enum name.
-            exception.AddMissingString(name, e.ToString("G"));
+            errors.AddMissingString(name, e.ToString("G"));
           }
         }
       }
@@ -319,7 +319,7 @@ namespace Moskito_Downloader
 
       RegisterControl(menuItem, Key.Localization_Menu);
 
-      ErrorList exception = new ErrorList();
+      ErrorList errors = new ErrorList();
 
       // The path is relative, so the file is looked up in the current working directory, not the
       // program folder.
@@ -330,7 +330,7 @@ namespace Moskito_Downloader
       {
         // Each Localization element is one language; Clone keeps LoadLanguage from moving the
         // shared iterator.
-        LoadLanguage(localizationIterator.Current.Clone(), exception);
+        LoadLanguage(localizationIterator.Current.Clone(), errors);
       }
 
       // Look in the settings if the language is set and use this one. Use English otherwise.
@@ -346,12 +346,12 @@ namespace Moskito_Downloader
       }
 
       // Missing or redundant keys are shown once after all languages are loaded.
-      exception.DisplayMessageBoxIfContainsData();
+      errors.DisplayMessageBoxIfContainsData();
     }
     /// <summary>
     /// Loads a single language from the xml file
     /// </summary>
-    private void LoadLanguage(XPathNavigator navigator, ErrorList exception)
+    private void LoadLanguage(XPathNavigator navigator, ErrorList errors)
     {
       Language newLanguage = new Language();
 
@@ -378,10 +378,10 @@ namespace Moskito_Downloader
 
         // ToString on the element returns its whole text content, including text of any child
         // nodes.
-        newLanguage.Add(id, attributeNavigator.ToString(), exception);
+        newLanguage.Add(id, attributeNavigator.ToString(), errors);
       }
 
-      newLanguage.FillExceptionWithMissingKeys(exception);
+      newLanguage.FillErrorListWithMissingKeys(errors);
 
       // Every loaded language gets an entry in the language menu, labelled with its name, which
       // selects that language when clicked.
