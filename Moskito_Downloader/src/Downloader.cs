@@ -57,8 +57,7 @@ namespace Moskito_Downloader
             _successChanged = false;
             _success = false;
 
-            ThreadStart threadStart = Download;
-            _thread = new Thread( threadStart );
+            _thread = new Thread( Download );
             // STA, because the worker shows modal Windows Forms dialogs.
             _thread.SetApartmentState( ApartmentState.STA );
             _thread.Start();
@@ -378,9 +377,7 @@ namespace Moskito_Downloader
                 steppedProgress += step.WeightedProgressStep;
             }
 
-            int progress = (int)System.Math.Truncate( System.Math.Max( 0.0F, System.Math.Min( 100.0F, ( 100.0F * steppedProgress / totalWeight ) ) ) );
-
-            return progress;
+            return (int)System.Math.Truncate( System.Math.Max( 0.0F, System.Math.Min( 100.0F, ( 100.0F * steppedProgress / totalWeight ) ) ) );
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Moskito_Downloader
 
     private static void RunApplication()
     {
-      LanguageData.Instance.LoadFromFile(Application.StartupPath + @"\Nucleus_Library" + "_Localization.xml");
+      LanguageData.Instance.LoadFromFile(Application.StartupPath + @"\Nucleus_Library_Localization.xml");
       // The library's language is fixed to English here, before any form exists.
       LanguageData.Instance.activeLanguage = "English";
 
