@@ -89,7 +89,7 @@ namespace Moskito_Downloader
     void TimerTick(object sender, EventArgs e)
     {
       bool running = _downloader.IsRunning();
-      _textBox.AppendText(((VtxUtils.Log)_downloader.Log).PackToString());
+      _textBox.AppendText(_downloader.Log.PackToString());
       _progressTotal.Value = _downloader.GetCurrentProgress();
 
       if (!running)
@@ -182,17 +182,17 @@ namespace Moskito_Downloader
           using (MemoryStream allFileContent = new MemoryStream())
           {
             XPathNavigator deviceTypeNav = contentNavigator.SelectSingleNode("//package/@product");
-            XPathNavigator mosApplictionFileNameNav = contentNavigator.SelectSingleNode("//package/moskito/application");
+            XPathNavigator mosApplicationFileNameNav = contentNavigator.SelectSingleNode("//package/moskito/application");
             XPathNavigator mosMinBootloaderVersion = contentNavigator.SelectSingleNode("//package/moskito/minBootloaderVersion");
             XPathNavigator mosBootloaderName = contentNavigator.SelectSingleNode("//package/moskito/bootloaderName");
             XPathNavigator mosApplicationVersionNav = contentNavigator.SelectSingleNode("//package/moskito/application/@version");
 
             //app
-            if (mosApplictionFileNameNav != null)
+            if (mosApplicationFileNameNav != null)
             {
-              var mosAppData = ZipReader.ReadFile(packagePath, mosApplictionFileNameNav.Value);
+              var mosAppData = ZipReader.ReadFile(packagePath, mosApplicationFileNameNav.Value);
               allFileContent.Write(mosAppData, 0, mosAppData.Length);
-              var mosAppDownload = new MoskitoApplicationDownloader(mosApplictionFileNameNav.Value, Encoding.UTF8.GetString(mosAppData)
+              var mosAppDownload = new MoskitoApplicationDownloader(mosApplicationFileNameNav.Value, Encoding.UTF8.GetString(mosAppData)
                 , mosApplicationVersionNav != null ? mosApplicationVersionNav.Value : "", deviceTypeNav != null ? deviceTypeNav.Value : "", mosMinBootloaderVersion != null ? mosMinBootloaderVersion.Value : "", mosBootloaderName != null ? mosBootloaderName.Value : "", Program.Form.PortName == "USB");
               _downloader.Add(mosAppDownload);
             }
@@ -203,7 +203,7 @@ namespace Moskito_Downloader
             XPathNavigator nucAppVersionNav = contentNavigator.SelectSingleNode("//package/nucleus/application/@version");
             XPathNavigator dspFileNameNav = contentNavigator.SelectSingleNode("//package/nucleus/dsp");
             XPathNavigator dspVersionNav = contentNavigator.SelectSingleNode("//package/nucleus/dsp/@version");
-            XPathNavigator nucNucOptionsFileNameNav = contentNavigator.SelectSingleNode("//package/nucleus/options");
+            XPathNavigator nucOptionsFileNameNav = contentNavigator.SelectSingleNode("//package/nucleus/options");
             XPathNavigator dmcFileNameNav = contentNavigator.SelectSingleNode("//package/dmc");
             XPathNavigator dmcVersionNav = contentNavigator.SelectSingleNode("//package/dmc/@version");
             XPathNavigator mosMinSwVersion = contentNavigator.SelectSingleNode("//package/moskito/minSwVersion");
@@ -211,7 +211,7 @@ namespace Moskito_Downloader
             //required devices
             if (deviceTypeNav != null || mosMinSwVersion != null)
             {
-              if (mosOptionsFileNameNav != null || mosWmmFileNameNav != null || nucAppFileNameNav != null || dspFileNameNav != null || nucNucOptionsFileNameNav != null || dmcFileNameNav != null)
+              if (mosOptionsFileNameNav != null || mosWmmFileNameNav != null || nucAppFileNameNav != null || dspFileNameNav != null || nucOptionsFileNameNav != null || dmcFileNameNav != null)
               {
                 DeviceChecker devCheckDownload = new DeviceChecker();
                 if (deviceTypeNav != null)
@@ -263,12 +263,12 @@ namespace Moskito_Downloader
             }
 
             //nucOptions
-            if (nucNucOptionsFileNameNav != null)
+            if (nucOptionsFileNameNav != null)
             {
-              var nucNucOptionsData = ZipReader.ReadFile(packagePath, nucNucOptionsFileNameNav.Value);
-              allFileContent.Write(nucNucOptionsData, 0, nucNucOptionsData.Length);
-              var nucNucOptionsDownload = new NucleusParameterDownloader(nucNucOptionsFileNameNav.Value, Encoding.UTF8.GetString(nucNucOptionsData));
-              _downloader.Add(nucNucOptionsDownload);
+              var nucOptionsData = ZipReader.ReadFile(packagePath, nucOptionsFileNameNav.Value);
+              allFileContent.Write(nucOptionsData, 0, nucOptionsData.Length);
+              var nucOptionsDownload = new NucleusParameterDownloader(nucOptionsFileNameNav.Value, Encoding.UTF8.GetString(nucOptionsData));
+              _downloader.Add(nucOptionsDownload);
             }
 
             //dmc
