@@ -115,7 +115,7 @@ namespace Moskito_Library
         /// Reads one Localization element: its language attribute, then every String descendant by
         /// id. Problems are collected in the shared ErrorList and nothing is thrown.
         /// </summary>
-        private void LoadLanguage(XPathNavigator navigator, Localization.ErrorList exception)
+        private void LoadLanguage(XPathNavigator navigator, Localization.ErrorList errors)
         {
             Language newLanguage = new Language();
 
@@ -141,11 +141,11 @@ namespace Moskito_Library
                 current.MoveToParent();
 
                 // Save string content => This call goes to the Language
-                newLanguage.Add(id, current.ToString(), exception);
+                newLanguage.Add(id, current.ToString(), errors);
             }
 
             // Check if everything's there
-            newLanguage.FillExceptionWithMissingKeys(exception);
+            newLanguage.FillErrorListWithMissingKeys(errors);
 
             // Languages are added in document order; SetActiveLanguage falls back to index 0.
             languages.Add(newLanguage);
@@ -192,7 +192,7 @@ namespace Moskito_Library
         /// </summary>
         private Localization()
         {
-            ErrorList exception = new ErrorList();
+            ErrorList errors = new ErrorList();
 
             XPathDocument document = new XPathDocument("Moskito_Library_Localization.xml");
             XPathNavigator navigator = document.CreateNavigator();
@@ -200,11 +200,11 @@ namespace Moskito_Library
             XPathNodeIterator xnavLanguages = navigator.SelectDescendants("Localization", "", false);
             while (xnavLanguages.MoveNext())
             {
-                LoadLanguage(xnavLanguages.Current.Clone(), exception);
+                LoadLanguage(xnavLanguages.Current.Clone(), errors);
             }
 
             // Show a warning MessageBox if the file has missing or redundant keys
-            exception.DisplayMessageBoxIfContainsData();
+            errors.DisplayMessageBoxIfContainsData();
         }
 
         #endregion
@@ -241,7 +241,7 @@ namespace Moskito_Library
         #region - - - - - - (Sub)Classes  & Enums - - - - - - 
 
         /// <summary>
-        /// Every member must exist as a String id in each language. FillExceptionWithMissingKeys
+        /// Every member must exist as a String id in each language. FillErrorListWithMissingKeys
         /// reports any gap. Renaming a member means renaming its id in the XML.
         /// </summary>
         public enum Key : int
@@ -384,7 +384,7 @@ namespace Moskito_Library
             /// Placeholders are replaced before the key is checked, so redundant strings are
             /// processed as well.
             /// </summary>
-            public void Add(string key, string value, ErrorList exception)
+            public void Add(string key, string value, ErrorList errors)
             {
                 // Replace {version} with program version
                 value = value.Replace("{version}", Application.ProductVersion);
@@ -398,18 +398,18 @@ namespace Moskito_Library
                     Key wholeKey = (Key)Enum.Parse(typeof(Key), key, true);
                     // An id given twice within one language is reported as redundant.
                     if (strings.ContainsKey(wholeKey))
-                        exception.AddRedundantString(this.name, key);
+                        errors.AddRedundantString(this.name, key);
                     else
                         strings.Add(wholeKey, value);
                 }
                 else
                 {
                     // Ids that are not Key members are reported and their text is dropped.
-                    exception.AddRedundantString(this.name, key);
+                    errors.AddRedundantString(this.name, key);
                 }
             }
 
-            public void FillExceptionWithMissingKeys(Localization.ErrorList exception)
+            public void FillErrorListWithMissingKeys(Localization.ErrorList errors)
             {
                 // Enum.GetValues lists every Key member, so each one absent from the XML is
                 // reported once per language.
@@ -417,7 +417,7 @@ namespace Moskito_Library
 	            {
                     if (!this.strings.ContainsKey(key))
                     {
-                        exception.AddMissingString(this.name, key.ToString("G"));
+                        errors.AddMissingString(this.name, key.ToString("G"));
                     }
 	            }
             }
