@@ -65,10 +65,10 @@ namespace Moskito_Library
             public int dspBlockWaitTime;
         }
 
-        public static void Initialize(CommLib.CommConfig.UsbConfig pusbConfig, BlockUsbConfig pdmcUsbConfig)
+        public static void Initialize(CommLib.CommConfig.UsbConfig pusbConfig, BlockUsbConfig pblockConfig)
         {
             usbConfig = pusbConfig;
-            blockConfig = pdmcUsbConfig;
+            blockConfig = pblockConfig;
 
             cfgManager.CreateConfigItem( (int)Config.Default, new SerialConfig( DefaultCommSpeed, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One), usbConfig);
             cfgManager.CreateConfigItem( (int)Config.MoskitoFirmware, new SerialConfig( DefaultFirmwareSpeed, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One), usbConfig);
@@ -92,20 +92,20 @@ namespace Moskito_Library
         
         public static MoskitoChannel CreateChannel( Config configId )
         {
-            UsbConfig pUsbConfig;
-            SerialConfig pSerialConfig;
-            cfgManager.GetConfig( (int)configId, out pSerialConfig, out pUsbConfig );
+            UsbConfig usbCfg;
+            SerialConfig serialCfg;
+            cfgManager.GetConfig( (int)configId, out serialCfg, out usbCfg );
 
 
             ICommChannel channel;
 
             if( commType == CommType.Serial )
             {
-                channel = CommFactory.CreateSerialChannel(portName, pSerialConfig);
+                channel = CommFactory.CreateSerialChannel(portName, serialCfg);
             }
             else
             {
-                channel = CommFactory.CreateUsbChannel(pUsbConfig);
+                channel = CommFactory.CreateUsbChannel(usbCfg);
             }
 
             return new MoskitoChannel( channel );
@@ -268,7 +268,7 @@ namespace Moskito_Library
             int l = cmd.Length;
             string inBetween = cmd.Substring(1, l - 2);
             int cs = 0;
-            foreach(char c in inBetween) cs += (int)c;
+            foreach(char c in inBetween) cs += c;
             string csHex = ((byte)cs).ToString("X");
             string csAppendage = "*" + csHex.PadLeft(2, '0');
             return cmd.Insert(l - 1, csAppendage);
