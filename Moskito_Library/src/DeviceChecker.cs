@@ -182,9 +182,7 @@ namespace Moskito_Library
             if(g.Value == "B" || g.Value == "b")
                 return -100;
             int n;
-            bool a = Int32.TryParse(g.Value, out n);
-
-            if(a)
+            if(Int32.TryParse(g.Value, out n))
                 return n;
 
             // A suffix mixing letters, such as "ab", sorts below plain numbers but above "a" and

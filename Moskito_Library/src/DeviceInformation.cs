@@ -200,27 +200,27 @@ namespace Moskito_Library
             // (for example, WMM info or anything released before Nucleus Part),
             // all the patterns are optional.
             const int lineCount = 11;
-            string[] patterns = new string[11];
-            string s2match = "";
+            string[] patterns = new string[lineCount];
+            string tag = "";
 
             for (int i = 0; i < lineCount; i++)
             {
                 switch (i)
                 {
-                    case 0: s2match = "PROD"; break;
-                    case 1: s2match = "ART"; break;
-                    case 2: s2match = "OPTART"; break;
-                    case 3: s2match = "SERIALNR"; break;
-                    case 4: s2match = "SW"; break;
-                    case 5: s2match = "OPT"; break;
-                    case 6: s2match = "BTL"; break;
-                    case 7: s2match = "HW"; break;
-                    case 8: s2match = "LRFSW"; break;
-                    case 9: s2match = "LRFDSP"; break;
-                    case 10: s2match =  "DMCSW"; break;
+                    case 0: tag = "PROD"; break;
+                    case 1: tag = "ART"; break;
+                    case 2: tag = "OPTART"; break;
+                    case 3: tag = "SERIALNR"; break;
+                    case 4: tag = "SW"; break;
+                    case 5: tag = "OPT"; break;
+                    case 6: tag = "BTL"; break;
+                    case 7: tag = "HW"; break;
+                    case 8: tag = "LRFSW"; break;
+                    case 9: tag = "LRFDSP"; break;
+                    case 10: tag =  "DMCSW"; break;
 
                 }
-                patterns[i] = "<SYS;VERS,[0-9]{1,2},\"" + s2match + "\",\"[A-Z 0-9\\.\\-/]+\"\\*[A-F0-9]{2}";
+                patterns[i] = "<SYS;VERS,[0-9]{1,2},\"" + tag + "\",\"[A-Z 0-9\\.\\-/]+\"\\*[A-F0-9]{2}";
             }
 
             foreach (string line in lines)
