@@ -50,8 +50,7 @@ namespace Moskito_Library
             // the sync thread starts reading it.
             Nucleus_Library.Progress.Instance.Reset();
             
-            System.Threading.ThreadStart ts = new System.Threading.ThreadStart(Sync);
-            System.Threading.Thread thread = new System.Threading.Thread(ts);
+            System.Threading.Thread thread = new System.Threading.Thread(Sync);
             thread.SetApartmentState( System.Threading.ApartmentState.STA );
             
             thread.Start();

@@ -48,8 +48,7 @@ namespace Moskito_Library
         {
             Nucleus_Library.Progress.Instance.Reset();
 
-            System.Threading.ThreadStart ts = new System.Threading.ThreadStart(Sync);
-            System.Threading.Thread thread = new System.Threading.Thread(ts);
+            System.Threading.Thread thread = new System.Threading.Thread(Sync);
             thread.SetApartmentState( System.Threading.ApartmentState.STA );
             
             thread.Start();
@@ -90,16 +89,16 @@ namespace Moskito_Library
                 _fileName );
 
             // Convert the Intel hex file to binary blocks.
-            List<Nucleus_Library.DataBlock> binFile1 = Nucleus_Library.IntelHexFileHandler.ConvertToBinary(_fileContent, 64);
+            List<Nucleus_Library.DataBlock> mainControllerData64 = Nucleus_Library.IntelHexFileHandler.ConvertToBinary(_fileContent, 64);
             // The same image is converted twice because the download and the verify use different
             // block sizes.
-            List<Nucleus_Library.DataBlock> binFile2 = Nucleus_Library.IntelHexFileHandler.ConvertToBinary(_fileContent, 128);
+            List<Nucleus_Library.DataBlock> mainControllerData128 = Nucleus_Library.IntelHexFileHandler.ConvertToBinary(_fileContent, 128);
             Dictionary<byte, byte> configBytes       = Nucleus_Library.IntelHexFileHandler.ConvertToConfigBytes(_fileContent);
 
             Log.Append(Nucleus_Library.LanguageData.Instance.GetText("Ok") + ".\r\n");
 
             // Initialize progress.
-            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.Mc, (binFile1.Count * 64) + (binFile2.Count * 128) );
+            Nucleus_Library.Progress.Instance.Enable( Nucleus_Library.Progress.Type.Mc, (mainControllerData64.Count * 64) + (mainControllerData128.Count * 128) );
 
             MoskitoTransparencyMode.Open( MoskitoTransparencyMode.Device.Nucleus );
             try
@@ -144,7 +143,7 @@ namespace Moskito_Library
                     }
 
                     // Download the binary files.
-                    downloader.Download( binFile1 );
+                    downloader.Download( mainControllerData64 );
 
                     if( VtxUtils.Interface.DownloadAborted )
                     {
@@ -159,7 +158,7 @@ namespace Moskito_Library
                     Log.AppendLine(Nucleus_Library.LanguageData.Instance.GetText("VerifyProgress"));
                     Log.Append(Nucleus_Library.LanguageData.Instance.GetText("VerifyDone"));
                     // Verify the downloaded files.
-                    downloader.Verify( binFile2 );
+                    downloader.Verify( mainControllerData128 );
 
                     if( VtxUtils.Interface.DownloadAborted )
                     {

@@ -31,8 +31,7 @@ namespace Moskito_Library
         {
             Progress.Instance.Reset();
 
-            ThreadStart nucleusLogThreadDelegate = new ThreadStart(this.Sync);
-            Thread nucleusLogThread = new Thread(nucleusLogThreadDelegate);
+            Thread nucleusLogThread = new Thread(this.Sync);
             nucleusLogThread.SetApartmentState(ApartmentState.STA);
             nucleusLogThread.Start();
             
@@ -125,7 +124,7 @@ namespace Moskito_Library
                 using (ParamFileDownloader dload = new ParamFileDownloader())
                 {
                     this.Log.AppendLine(LanguageData.Instance.GetText("DownloadProgress"));
-                    dload.Connect((ICommChannel)MoskitoComm.CreateChannel(MoskitoComm.Config.NucleusTransparency));
+                    dload.Connect(MoskitoComm.CreateChannel(MoskitoComm.Config.NucleusTransparency));
                     if (Interface.DownloadAborted)
                     {
                         MoskitoTransparencyMode.Close();
