@@ -8,7 +8,7 @@ using CommLib;
 namespace Moskito_Library
 {
     /// <summary>
-    /// Enables to flash the weather message (WMM).
+    /// Enables to flash the World Magnetic Model (WMM).
     /// </summary>
     public class WmmDownloader : DownloadStep
     {
@@ -18,10 +18,10 @@ namespace Moskito_Library
         MoskitoChannel sp;
 
         /// <summary>
-        /// Initialisiert den Downloader, um die Wettermeldung (WMM) auf den Mcu herunterzuladen.
+        /// Initialisiert den Downloader, um das World Magnetic Model (WMM) auf den Mcu herunterzuladen.
         /// </summary>
-        /// <param name="fileName">Vollständiger Pfad zum Wettermeldungsdateinamen.</param>
-        /// <param name="fileContent">Inhalt der Wettermeldungsdatei als String</param>
+        /// <param name="fileName">Vollständiger Pfad zur WMM-Koeffizientendatei.</param>
+        /// <param name="fileContent">Inhalt der WMM-Koeffizientendatei als String</param>
         public WmmDownloader(string fileName, string fileContent)
         {
             _fileName = fileName;
