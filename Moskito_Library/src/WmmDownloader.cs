@@ -60,11 +60,11 @@ namespace Moskito_Library
                 throw ex;
             }
             Match m = firstLineRegex.Match(_fileContent);
-            string firmwareVersion = string.Format("{0}f,\"{1}\",{2},{3},{4}", m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value);
+            string wmmVersion = string.Format("{0}f,\"{1}\",{2},{3},{4}", m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value);
             // If the device already reports this WMM version, nothing is sent at all.
             if (DeviceInfo != null)
             {
-                if (DeviceInfo.WmmVersion == firmwareVersion)
+                if (DeviceInfo.WmmVersion == wmmVersion)
                 {
                     // Nichts zu tun, gewünschte Version bereits aufgespielt
                     return;
@@ -145,11 +145,11 @@ namespace Moskito_Library
                     {
                         break;
                     }
-                    Match m1 = lineReg.Match(line);
+                    Match row = lineReg.Match(line);
                     // Each row becomes ">WMM;SET,n,m,g,h,gdot,hdot" with the four reals suffixed
                     // "f". Example: "1 0 -29404.5 0.0 6.7 0.0" gives
                     // ">WMM;SET,1,0,-29404.5f,0.0f,6.7f,0.0f".
-                    string cmd = string.Format(">WMM;SET,{0},{1},{2}f,{3}f,{4}f,{5}f\r", m1.Groups[1].Value, m1.Groups[2].Value, m1.Groups[3].Value, m1.Groups[4].Value, m1.Groups[5].Value, m1.Groups[6].Value);
+                    string cmd = string.Format(">WMM;SET,{0},{1},{2}f,{3}f,{4}f,{5}f\r", row.Groups[1].Value, row.Groups[2].Value, row.Groups[3].Value, row.Groups[4].Value, row.Groups[5].Value, row.Groups[6].Value);
 
                     sp.Write(cmd);
                     VtxUtils.AlarmClock timeout = VtxUtils.AlarmClock.WillRingIn(500).Milliseconds.And.RingsWhenDownloadAborted;
@@ -174,13 +174,13 @@ namespace Moskito_Library
             }
 
             ProgressStep += 1;
-            string cmdSiFo = string.Format(">WMM;SIFO,{0}\r", firmwareVersion);
+            string cmdSiFo = string.Format(">WMM;SIFO,{0}\r", wmmVersion);
             sp.Write(cmdSiFo);
-            VtxUtils.AlarmClock timeout2 = VtxUtils.AlarmClock.WillRingIn(500).Milliseconds.And.RingsWhenDownloadAborted;
-            string response2 = "";
-            while (!timeout2.Rang() && !response2.Contains("<OK"))
+            VtxUtils.AlarmClock sifoTimeout = VtxUtils.AlarmClock.WillRingIn(500).Milliseconds.And.RingsWhenDownloadAborted;
+            string sifoResponse = "";
+            while (!sifoTimeout.Rang() && !sifoResponse.Contains("<OK"))
             {
-                response2 += sp.ReadExisting();
+                sifoResponse += sp.ReadExisting();
             }
 
             if (VtxUtils.Interface.DownloadAborted)
@@ -188,7 +188,7 @@ namespace Moskito_Library
                 return;
             }
 
-            if (!response2.Contains("<OK"))
+            if (!sifoResponse.Contains("<OK"))
             {
                 MoskitoException ex = new MoskitoException( MoskitoException.ErrorCode.ProgrammingFailed);
                 ex.Parameters.Add(MoskitoComm.PortName);
