@@ -263,34 +263,34 @@ namespace Moskito_Library
             int adr = GetAddress(line);
             int len = GetDataLength(line);
             // Rounds down to the page start, e.g. 0x37AF60 becomes 0x37AF00.
-            int adrtag = (int)(adr & 0xFFFFFF00);
-            int page_index = pages.BinarySearch(new Page(adrtag), comparer);
+            int pageAddress = (int)(adr & 0xFFFFFF00);
+            int page_index = pages.BinarySearch(new Page(pageAddress), comparer);
             if (page_index < 0)
                 return false;
 
             Page page = pages[page_index];
-            int mod = (adr & 255);
+            int offset = (adr & 255);
             int j = 10;
-            for (int i = mod; i < 256 && i < mod + len; i++)
+            for (int i = offset; i < 256 && i < offset + len; i++)
             {
                 page.data[i] = byte.Parse(line.Substring(j, 2), System.Globalization.NumberStyles.HexNumber);
                 j += 2;
             }
 
             adr += len;
-            adrtag += 256;
+            pageAddress += 256;
             // Example: with adr 0x37AFF8 and 16 bytes, the end is 0x37B008, past 0x37B000, so the
             // last 8 bytes go to the next page.
-            if (adr > adrtag)
+            if (adr > pageAddress)
             {
                 // Relies on the first pass having created the following page. If the page is
                 // missing, the index may run off the list end and throw.
                 page = pages[page_index + 1];
-                if (page.address != adrtag)
+                if (page.address != pageAddress)
                     return false;
 
-                mod = (adr & 255);
-                for (int i = 0; i < mod; i++)
+                offset = (adr & 255);
+                for (int i = 0; i < offset; i++)
                 {
                     page.data[i] = byte.Parse(line.Substring(j, 2), System.Globalization.NumberStyles.HexNumber);
                     j += 2;
@@ -337,7 +337,7 @@ namespace Moskito_Library
 
                 int lineAddress = GetAddress( line );
                 Page newPage = new Page();
-                newPage.address = (int)(lineAddress & ((uint) 0xFFFFFF00));
+                newPage.address = (int)(lineAddress & 0xFFFFFF00);
 
                 int index = addressList.BinarySearch(newPage, comparer);
                 if( index < 0 )
@@ -348,7 +348,7 @@ namespace Moskito_Library
                 if( newOffset > newPage.address + 256 )
                 {
                     newPage = new Page();
-                    newPage.address = (int)(newOffset & ((uint) 0xFFFFFF00));
+                    newPage.address = (int)(newOffset & 0xFFFFFF00);
 
                     index = addressList.BinarySearch(newPage, comparer);
                     if( index < 0 )
