@@ -51,12 +51,12 @@ namespace Nucleus_Library
                         sum += length;
 
                         // The upper byte of the record address.
-                        int lineType = GetHexNumber(line, 3);
-                        sum += lineType;
+                        int addressHigh = GetHexNumber(line, 3);
+                        sum += addressHigh;
 
                         // The lower byte of the record address.
-                        int address = GetHexNumber(line, 5);
-                        sum += address;
+                        int addressLow = GetHexNumber(line, 5);
+                        sum += addressLow;
 
                         // The record type.
                         sum += GetHexNumber(line, 7);
@@ -80,7 +80,7 @@ namespace Nucleus_Library
                         }
 
                         // Check the range of the address.
-                        if (lineType >= 8)
+                        if (addressHigh >= 8)
                         {
                             dataInRange = true; // Data in range.
                         }
