@@ -68,15 +68,14 @@ namespace Nucleus_Library
 			else
 				sp.Open();
 
-			byte[] response_;
-			response_ = SendCommandAndReceiveResponse(new byte[] { 0, 2 });
+			byte[] infoResponse = SendCommandAndReceiveResponse(new byte[] { 0, 2 });
 			// The info reply must be 4 bytes that echo command 0, 2. The minor version is in byte
 			// 2 and the major version in byte 3.
-			if (response_.Length != 4 || response_[0] != 0x00 || response_[1] != 0x02)
+			if (infoResponse.Length != 4 || infoResponse[0] != 0x00 || infoResponse[1] != 0x02)
 				throw new NucleusException(NucleusException.ErrorCode.UnableToConnect) { Parameter = sp.PortName, AdditionalReasonText = "Boot loader info command failed." };
 			
-			_bootloaderVersionMajor = response_[3];
-			_bootloaderVersionMinor = response_[2];
+			_bootloaderVersionMajor = infoResponse[3];
+			_bootloaderVersionMinor = infoResponse[2];
 			log.AppendFormat("Bootloader version: {0}.{1}.\r\n", _bootloaderVersionMajor, _bootloaderVersionMinor);
 
 			return true;
@@ -123,12 +122,12 @@ namespace Nucleus_Library
 				{
 					List<byte> command = new List<byte>();
 
-					command.Add((byte)2);
+					command.Add(2);
 					// The length field counts 8-byte units, so a 64-byte block sends 8.
 					command.Add((byte)(data.Size / 8));
 					command.Add(data.AddressLow);
 					command.Add(data.AddressHigh);
-					command.Add((byte)0);
+					command.Add(0);
 					for (int i = 0; i < data.Size; i++)
 					{
 						command.Add(data[i]);
@@ -152,11 +151,11 @@ namespace Nucleus_Library
 				{
 					List<byte> command = new List<byte>();
 
-					command.Add((byte)1);
+					command.Add(1);
 					command.Add((byte)data.Size);
 					command.Add(data.AddressLow);
 					command.Add(data.AddressHigh);
-					command.Add((byte)0);
+					command.Add(0);
 
 					List<byte> expectedResponse = new List<byte>();
 					expectedResponse.AddRange(command);
@@ -201,11 +200,11 @@ namespace Nucleus_Library
 			{
 				List<byte> command = new List<byte>();
 
-				command.Add((byte)7);
-				command.Add((byte)1);
+				command.Add(7);
+				command.Add(1);
 				command.Add(configByte.Key);
-				command.Add((byte)0);
-				command.Add((byte)0x30);
+				command.Add(0);
+				command.Add(0x30);
 				command.Add(configByte.Value);
 
 				byte[] response = SendCommandAndReceiveResponse(command.ToArray());
@@ -220,11 +219,11 @@ namespace Nucleus_Library
 			{
 				List<byte> command = new List<byte>();
 
-				command.Add((byte)6);
-				command.Add((byte)1);
+				command.Add(6);
+				command.Add(1);
 				command.Add(configByte.Key);
-				command.Add((byte)0);
-				command.Add((byte)0x30);
+				command.Add(0);
+				command.Add(0x30);
 
 				byte[] response = SendCommandAndReceiveResponse(command.ToArray());
 				if (response.Length != 6) 						  return false;
