@@ -60,9 +60,7 @@ namespace Nucleus_Library
             Interface.DownloadAborted = false;
 
             this._successChanged = false;
-            ThreadStart obj = new ThreadStart(Download);
-
-            this._thread = new Thread(obj);
+            this._thread = new Thread(Download);
             // The download thread runs in a single-threaded apartment.
             this._thread.SetApartmentState(ApartmentState.STA);
             this._thread.Start();
@@ -240,10 +238,7 @@ namespace Nucleus_Library
 
                 if (isConnected == false)
                 {
-                    if (isConnected == false)
-                    {
-                        throw new NucleusException(NucleusException.ErrorCode.UnableToConnect) { Parameter = this.Input.CommChannel.PortName };
-                    }
+                    throw new NucleusException(NucleusException.ErrorCode.UnableToConnect) { Parameter = this.Input.CommChannel.PortName };
                 }
 
                 this.Log.Append(LanguageData.Instance.GetText("DownloadDone"));
