@@ -142,7 +142,7 @@ namespace Nucleus_Library
                 throw nucException;
             }
 
-            // remove redundancy in the list, where duplicity could occojurs
+            // remove redundancy in the list, where duplicity could occur
             for (int i = 0; i < list.Count; i++)
             {
                 int index = list.FindLastIndex(it => it.id == list[i].id);
@@ -342,7 +342,7 @@ namespace Nucleus_Library
 
             while (!sr.EndOfStream)
             {
-                if ((UInt16)sr.Peek() == (UInt16)' ')
+                if (sr.Peek() == ' ')
                 {
                     SpaceCount++;
                 }

@@ -55,7 +55,7 @@ namespace Nucleus_Library
         private static int GetDataLength(string line)
         {
             // Lines shorter than 6 characters or not starting with 'S' count as 0 data octets.
-            if (line.Length < ((6)) || line[0] != 'S')
+            if (line.Length < 6 || line[0] != 'S')
             {
                 return 0;
             }
